@@ -1251,7 +1251,7 @@ namespace azurerestlib
 		{
 			StringBuilder sb = new StringBuilder();
 			sb.Append("{");
-			foreach (var key in header.Keys)
+			foreach (string key in header.Keys)
 			{
 				sb.AppendFormat(@"""{0}"":""{1}"",", key, header[key]);
 			}

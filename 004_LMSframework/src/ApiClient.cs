@@ -188,6 +188,17 @@ namespace LMS_framework
             responseData.HttpStatusCode = http;
             return responseData;
         }
+
+        /// <summary>
+        /// Same as SendAsync above, with the form pairs given one by one.
+        /// </summary>
+        public Task<Response> SendAsync(
+             string uri,
+             string accessToken,
+             HttpMethod method,
+             params KeyValuePair<string, string>[] formContent)
+            => SendAsync(uri, accessToken, method, (IEnumerable<KeyValuePair<string, string>>)formContent);
+
         public async Task<TokenResponse> SendTokensAsync(
              string uri,
              string accessToken,

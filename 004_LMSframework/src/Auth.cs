@@ -30,6 +30,11 @@ namespace LMS_framework
 
         internal readonly string cacheKey = "AuthToken";
 
+        /// <summary>
+        /// The provider that the LMS endpoints belong to.
+        /// </summary>
+        internal string ProviderName => config.FactoryUri;
+
         // API responses and key/value strings
         internal readonly string SuccessString = "success";
         internal readonly string NotFoundString = "not_found";

@@ -21,8 +21,12 @@ namespace LMS_framework
         public string IsActivatedUri { get; }
         public string FeatureUri { get; }
         public string MachineKnownUri { get; }
+        public string TelemetryUri { get; }
+        public string CredentialsFilePath { get; }
         public string RedirectUri { get; }
         public string[] Scopes { get; }
+
+        private readonly KeyValueConfigurationCollection _settings;
 
         public AuthConfig(string baseDirectory)
         {
@@ -36,6 +40,8 @@ namespace LMS_framework
             var fileMap = new ExeConfigurationFileMap { ExeConfigFilename = configPath };
             var config = ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
             var settings = config.AppSettings.Settings;
+            _settings = settings;
+            CredentialsFilePath = config.FilePath;
 
             // A missing Environment setting means "Production"; any value other than "Development"
             // or "Local", including a misspelling, also falls to the production authority.
@@ -71,9 +77,20 @@ namespace LMS_framework
             IsActivatedUri = settings["IsActivatedUri"]?.Value;
             FeatureUri = settings["FeatureUri"]?.Value;
             MachineKnownUri = settings["MachineKnownUri"]?.Value;
+            TelemetryUri = settings["TelemetryUri"]?.Value;
             // Scopes are split on commas without trimming, so "a, b" yields " b" with a leading
             // space; a missing setting leaves Scopes null.
             Scopes = settings["Scopes"]?.Value?.Split(',');
+        }
+
+        /// <summary>
+        /// True when the settings name a URI for the endpoint, e.g. "telemetry" for TelemetryUri.
+        /// </summary>
+        public bool IsTokenEndpointReachable(string endpoint)
+        {
+            if (string.IsNullOrEmpty(endpoint)) return false;
+            var key = char.ToUpperInvariant(endpoint[0]) + endpoint.Substring(1) + "Uri";
+            return !string.IsNullOrWhiteSpace(_settings[key]?.Value);
         }
 
         /// <summary>

@@ -387,6 +387,7 @@ namespace LMS_framework
             public string Company => Payload["Group Membership"]?.ToString() ?? "";
             public long IssuedAt => GetClaim<long>("iat");
             public long Expiry => GetClaim<long>("exp");
+            public double GracePeriod => GetClaim<double>("grace_period");
 
             public TokenInfo(string accessToken)
             {

@@ -160,7 +160,7 @@ namespace LMS_framework
 
         public (int, string) Handshake(string pass) => _auth.Handshake(pass);
 
-        public Task<(int Status, string Token)> GetTokenAsync() => _auth.GetTokenAsync();
+        public Task<(int, string)> GetTokenAsync() => _auth.GetTokenAsync();
 
         public Task<int> LogoutAsync() => _auth.LogoutAsync();
 
@@ -202,7 +202,7 @@ namespace LMS_framework
 
             try
             {
-                var authResult = await AuthService.AcquireTokenAsync(forceFresh: false).ConfigureAwait(false);
+                var authResult = await AuthService.AcquireTokenAsync(forceRefresh: false).ConfigureAwait(false);
 
                 string uuidString = uuid.ToString();
                 string sessionId = AuthService.GetSessionId(authResult.AccessToken);
@@ -219,8 +219,8 @@ namespace LMS_framework
                 var checkedOut = AuthService.ParseCheckedOutLicensesV3(authResult.AccessToken);
                 var checkedOutMatch = LicenceService.FirstMatchCheckedOutFromUuid(
                     checkedOut,
-                    feature: null,   // checkout is looking for any feature for this GUID
-                    requestedUuid: uuidString,
+                    sessionId: null,   // checkout is looking for this GUID in any session
+                    uuid: uuidString,
                     machineId: machineId
                 );
 
@@ -252,7 +252,7 @@ namespace LMS_framework
                 // A fresh token is taken before the checkout call, so a stale cached token is not
                 // reused.
                 authResult = await AuthService
-                    .AcquireTokenAsync(forceFresh: true)
+                    .AcquireTokenAsync(forceRefresh: true)
                     .ConfigureAwait(false);
 
                 // Write pending marker BEFORE the HTTP call, so a crash between here and
@@ -309,7 +309,7 @@ namespace LMS_framework
 
                 // The token is refreshed after checkout so its checked-out claims include the new
                 // licence, which later calls and offline fallback read.
-                await AuthService.AcquireTokenAsync(forceFresh: true).ConfigureAwait(false); // (v3 hygiene) ensure v3 token cached
+                await AuthService.AcquireTokenAsync(forceRefresh: true).ConfigureAwait(false); // (v3 hygiene) ensure v3 token cached
 
                 return 0;
             }
@@ -369,7 +369,7 @@ namespace LMS_framework
             try
             {
                 var authResult = await AuthService
-                    .AcquireTokenAsync(forceFresh: false)
+                    .AcquireTokenAsync(forceRefresh: false)
                     .ConfigureAwait(false);
 
                 string uuidString = uuid.ToString();
@@ -387,7 +387,7 @@ namespace LMS_framework
                 {
                     // Not found in cache, try refreshing once
                     authResult = await AuthService
-                        .AcquireTokenAsync(forceFresh: true)
+                        .AcquireTokenAsync(forceRefresh: true)
                         .ConfigureAwait(false);
 
                     checkedOut = AuthService.ParseCheckedOutLicensesV3(authResult.AccessToken);
@@ -422,7 +422,7 @@ namespace LMS_framework
                 }
 
                 // Token already has fresh canRelease — single release attempt, no retry needed
-                authResult = await AuthService.AcquireTokenAsync(forceFresh: true).ConfigureAwait(false);
+                authResult = await AuthService.AcquireTokenAsync(forceRefresh: true).ConfigureAwait(false);
                 var releaseResponse = await ApiClient.SendAsync(
                     Config.BuildUrl(Config.ReleaseUri, "v3"),
                     authResult.AccessToken,
@@ -449,7 +449,7 @@ namespace LMS_framework
 
                 // The token is refreshed after release so its checked-out claims drop the released
                 // licence.
-                authResult = await AuthService.AcquireTokenAsync(forceFresh: true).ConfigureAwait(false);
+                authResult = await AuthService.AcquireTokenAsync(forceRefresh: true).ConfigureAwait(false);
                 // Clean up cache regardless of response (still success)
                 HttpCacheHelper.RemoveSessionInfo(uuidString);
                 return 0; // Success regardless
@@ -505,7 +505,7 @@ namespace LMS_framework
             try
             {
                 var authResultAll = await AuthService
-    .AcquireTokenAsync(forceFresh: false)
+    .AcquireTokenAsync(forceRefresh: false)
     .ConfigureAwait(false);
 
                 string machineId = MachineIdentity.GetBiosUuid();
@@ -522,7 +522,7 @@ namespace LMS_framework
                 int successCount = 0;
                 // One fresh token is shared across every release in the loop.
                 var authResult = await AuthService
-                    .AcquireTokenAsync(forceFresh: true)
+                    .AcquireTokenAsync(forceRefresh: true)
                     .ConfigureAwait(false);
                 foreach (var lic in matches)
                 {
@@ -552,7 +552,7 @@ namespace LMS_framework
                 // The token is refreshed only if at least one release succeeded.
                 if (successCount > 0)
                 {
-                    await AuthService.AcquireTokenAsync(forceFresh: true).ConfigureAwait(false);
+                    await AuthService.AcquireTokenAsync(forceRefresh: true).ConfigureAwait(false);
                 }
 
                 Logger.Info("action=release_all result=success feature={feature} count={count}",
@@ -607,7 +607,7 @@ namespace LMS_framework
             try
             {
                 var authResult = await AuthService
-                    .AcquireTokenAsync(forceFresh: true)
+                    .AcquireTokenAsync(forceRefresh: true)
                     .ConfigureAwait(false);
 
                 string uuidString = uuid.ToString();
@@ -676,7 +676,7 @@ namespace LMS_framework
             try
             {
                 var authResult = await AuthService
-                    .AcquireTokenAsync(forceFresh: false)
+                    .AcquireTokenAsync(forceRefresh: false)
                     .ConfigureAwait(false);
 
                 string uuidString = uuid.ToString();
@@ -748,7 +748,7 @@ namespace LMS_framework
             try
             {
                 var authResult = await AuthService
-                    .AcquireTokenAsync(forceFresh: true)
+                    .AcquireTokenAsync(forceRefresh: true)
                     .ConfigureAwait(false);
 
                 string uuidString = uuid.ToString();
@@ -768,7 +768,7 @@ namespace LMS_framework
                 }
 
                 // The token is refreshed after a pause so its claims reflect the new pause state.
-                await AuthService.AcquireTokenAsync(forceFresh: true).ConfigureAwait(false);
+                await AuthService.AcquireTokenAsync(forceRefresh: true).ConfigureAwait(false);
                 Logger.Info("action=pause result=success uuid={uuid} pause={pause}", uuidString, pause);
                 return 0;
             }
@@ -818,7 +818,7 @@ namespace LMS_framework
             try
             {
                 var authResult = await AuthService
-                    .AcquireTokenAsync(forceFresh: false)
+                    .AcquireTokenAsync(forceRefresh: false)
                     .ConfigureAwait(false);
 
                 string uuidString = uuid.ToString();
@@ -885,7 +885,7 @@ namespace LMS_framework
             try
             {
                 var authResult = await AuthService
-                    .AcquireTokenAsync(forceFresh: true)
+                    .AcquireTokenAsync(forceRefresh: true)
                     .ConfigureAwait(false);
 
                 var tokenResponse = await ApiClient.SendTokensAsync(
@@ -956,7 +956,7 @@ namespace LMS_framework
             try
             {
                 var authResult = await AuthService
-                    .AcquireTokenAsync(forceFresh: true)
+                    .AcquireTokenAsync(forceRefresh: true)
                     .ConfigureAwait(false);
 
                 var tokenResponse = await ApiClient.SendTokensAsync(
@@ -1049,7 +1049,7 @@ namespace LMS_framework
                         // Prefer a live token if we somehow have connectivity, fallback to cached
                         try
                         {
-                            var authResult = await AuthService.AcquireTokenAsync(forceFresh: false).ConfigureAwait(false);
+                            var authResult = await AuthService.AcquireTokenAsync(forceRefresh: false).ConfigureAwait(false);
                             accessToken = authResult.AccessToken;
                         }
                         catch (Exception ex) when (IsNetworkException(ex))
@@ -1093,7 +1093,7 @@ namespace LMS_framework
             try
             {
                 var authResult = await AuthService
-                    .AcquireTokenAsync(forceFresh: false)
+                    .AcquireTokenAsync(forceRefresh: false)
                     .ConfigureAwait(false);
 
                 // Session identity is the JWT 'sid' claim set by the auth service per sign-in.
@@ -1107,7 +1107,7 @@ namespace LMS_framework
                 {
                     Logger.Debug("No checked out licences in cached token; attempting refresh.");
 
-                    authResult = await AuthService.AcquireTokenAsync(forceFresh: true).ConfigureAwait(false);
+                    authResult = await AuthService.AcquireTokenAsync(forceRefresh: true).ConfigureAwait(false);
                     sessionId = AuthService.GetSessionId(authResult.AccessToken);
                     claimedLicences = AuthService.ParseCheckedOutLicensesV3(authResult.AccessToken) ?? new List<AuthService.CheckedOutLicenseV3>();
                 }
@@ -1168,7 +1168,7 @@ namespace LMS_framework
                 var checkedOut = AuthService.ParseCheckedOutLicensesV3(authResult.AccessToken);
                 // The match ignores case. A missing licence yields success with an empty end date,
                 // not an error.
-                var match = checkedOut.FirstOrDefault(l => string.Equals(l.Uuid, uuid.ToString(), StringComparison.OrdinalIgnoreCase));
+                var match = checkedOut.FirstOrDefault(l => string.Equals(l.LicenceNumber, uuid.ToString(), StringComparison.OrdinalIgnoreCase));
                 return (0, match?.EndDate ?? "");
             }
             catch (Exception ex)
@@ -1187,7 +1187,7 @@ namespace LMS_framework
             {
                 var authResult = await AuthService.AcquireTokenAsync(false).ConfigureAwait(false);
                 var checkedOut = AuthService.ParseCheckedOutLicensesV3(authResult.AccessToken);
-                var match = checkedOut.FirstOrDefault(l => string.Equals(l.Uuid, uuid.ToString(), StringComparison.OrdinalIgnoreCase));
+                var match = checkedOut.FirstOrDefault(l => string.Equals(l.LicenceNumber, uuid.ToString(), StringComparison.OrdinalIgnoreCase));
                 // A missing licence or grace counts as "0", so the result is then just the token's
                 // base grace.
                 var grace = match?.GracePeriod ?? "0";
@@ -1222,7 +1222,7 @@ namespace LMS_framework
             try
             {
                 var authResult = await AuthService
-                    .AcquireTokenAsync(forceFresh: false)
+                    .AcquireTokenAsync(forceRefresh: false)
                     .ConfigureAwait(false);
 
                 var checkedOutLicences = AuthService.ParseCheckedOutLicensesV3(authResult.AccessToken)
@@ -1275,7 +1275,7 @@ namespace LMS_framework
                     // Normal or Emergency
                     try
                     {
-                        var authResult = await AuthService.AcquireTokenAsync(forceFresh: false).ConfigureAwait(false);
+                        var authResult = await AuthService.AcquireTokenAsync(forceRefresh: false).ConfigureAwait(false);
                         accessToken = authResult.AccessToken;
                     }
                     catch (Exception ex) when (IsNetworkException(ex))
@@ -1667,7 +1667,7 @@ namespace LMS_framework
             try
             {
                 var authResult = await AuthService
-                    .AcquireTokenAsync(forceFresh: true)
+                    .AcquireTokenAsync(forceRefresh: true)
                     .ConfigureAwait(false);
 
                 // Scopes are space-separated; empty entries are dropped, and the match ignores

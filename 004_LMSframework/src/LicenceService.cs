@@ -180,7 +180,7 @@ namespace LMS_framework
         /// Finds the first checked-out licence that matches both session ID and UUID
         /// (and machine ID when both sides have one).
         /// </summary>
-        public (bool found, CheckedOutLicenseV3 match) FirstMatchCheckedOutFromUuid(List<CheckedOutLicenseV3> checkedOut, string sessionId, string uuid, string machineId = null)
+        public (bool found, CheckedOutLicenseV3 licence) FirstMatchCheckedOutFromUuid(List<CheckedOutLicenseV3> checkedOut, string sessionId, string uuid, string machineId = null)
         {
             if (checkedOut == null)
                 return (false, null);

@@ -1,0 +1,43 @@
+// Stand-in web server for the servers the project's code talks to, which cannot be had here. One
+// program serves every host that .ci/run and stubs/start.sh map to 127.0.0.1: HTTPS on 443 and
+// 8443 (sign-in, licences, ping), HTTP on 80, 1777 (batch) and 9000 (ECM). STANDIN_DIR names the
+// folder it works in: files/ is served under /files/, records/ gets what the clients sent.
+using System.Net;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json.Nodes;
+
+var dir = Environment.GetEnvironmentVariable("STANDIN_DIR") ?? "/tmp/standin";
+Directory.CreateDirectory(Path.Combine(dir, "files"));
+Directory.CreateDirectory(Path.Combine(dir, "records"));
+var cert = X509Certificate2.CreateFromPemFile(Path.Combine(dir, "standin.crt"), Path.Combine(dir, "standin.key"));
+
+var builder = WebApplication.CreateBuilder(args);
+builder.Logging.SetMinimumLevel(LogLevel.Warning);
+builder.WebHost.ConfigureKestrel(k =>
+{
+    foreach (var port in new[] { 443, 8443 })
+        k.Listen(IPAddress.Loopback, port, o => o.UseHttps(cert));
+    foreach (var port in new[] { 80, 1777, 9000 })
+        k.Listen(IPAddress.Loopback, port);
+});
+var app = builder.Build();
+var records = new Records(Path.Combine(dir, "records"));
+
+Sso.Map(app, dir, records);
+Downloads.Map(app, Path.Combine(dir, "files"), records);
+
+app.Run();
+
+/// <summary>
+/// Appends what the clients sent, one JSON object a line, to records/NAME.jsonl.
+/// </summary>
+public sealed class Records(string folder)
+{
+    private readonly object _lock = new();
+
+    public void Add(string name, JsonNode entry)
+    {
+        lock (_lock)
+            File.AppendAllText(Path.Combine(folder, name + ".jsonl"), entry.ToJsonString() + "\n");
+    }
+}

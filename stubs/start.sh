@@ -1,0 +1,32 @@
+#!/usr/bin/env bash
+# Starts the stand-ins (see README): maps the hosts the code names to this machine, makes and trusts
+# the stand-ins' certificate, then starts the stand-in web server in the background.
+# STANDIN_DIR (default /tmp/standin) is its working folder: files/ is served, records/ is written.
+set -euo pipefail
+root=$(cd "$(dirname "$0")/.." && pwd)
+dir=${STANDIN_DIR:-/tmp/standin}
+mkdir -p "$dir"
+
+for host in login.vendor.example dev.login.vendor.example ping.vendor.example mpdis.vendor.example \
+            www.vendoronline.example ecm.example broker.example batch.example; do
+  grep -q "[[:space:]]$host\$" /etc/hosts || echo "127.0.0.1 $host" >> /etc/hosts
+done
+
+if [ ! -f "$dir/standin.crt" ]; then
+  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=localhost" \
+    -addext "subjectAltName=DNS:localhost,DNS:login.vendor.example,DNS:dev.login.vendor.example,DNS:ping.vendor.example,IP:127.0.0.1" \
+    -keyout "$dir/standin.key" -out "$dir/standin.crt" 2>/dev/null
+  cp "$dir/standin.crt" /usr/local/share/ca-certificates/standin.crt
+  update-ca-certificates >/dev/null
+  cert-sync --quiet /etc/ssl/certs/ca-certificates.crt
+fi
+
+pkill -f StandIn.dll && sleep 1 || true
+dotnet build -nologo -v q "$root/stubs/StandIn/StandIn.csproj" >/dev/null
+STANDIN_DIR="$dir" nohup dotnet "$root/stubs/StandIn/bin/Debug/net10.0/StandIn.dll" > "$dir/standin.log" 2>&1 &
+for _ in $(seq 60); do
+  curl -sf http://127.0.0.1:80/ida-user/index.html >/dev/null && break
+  sleep 1
+done
+curl -sf https://localhost:8443/realms/VENDOR/.well-known/openid-configuration >/dev/null
+echo "stand-ins ready (STANDIN_DIR=$dir)"

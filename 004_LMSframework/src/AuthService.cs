@@ -56,7 +56,10 @@ namespace LMS_framework
             var cacheDir = HttpCacheHelper.CacheDirectory;
             var cacheFilePath = Path.Combine(cacheDir, "msal_cache.dat");
 
+            // The keyring setting applies on Linux only; Windows keeps the DPAPI-protected file.
             var storageProperties = new StorageCreationPropertiesBuilder("msal_cache.dat", cacheDir)
+                .WithLinuxKeyring("LMS_framework.tokencache", MsalCacheHelper.LinuxKeyRingDefaultCollection, "LMS token cache",
+                    new KeyValuePair<string, string>("Version", "1"), new KeyValuePair<string, string>("Cache", cacheDir))
                 .Build();
 
             // Two attempts at most: a failure on the first deletes the cache file, assumed

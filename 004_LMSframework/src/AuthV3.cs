@@ -63,7 +63,14 @@ namespace LMS_framework
                   AppDomain.CurrentDomain.SetupInformation.ConfigurationFile
             );
 
-            // The scope probe runs first, and network and cancellation exceptions from it escape
+            // The MSAL client must exist before any token call; -1 as in the seed path otherwise.
+            if (!await AuthService.CreatePublicClientApplicationAsync().ConfigureAwait(false))
+            {
+                Logger.Error("action=init result=error reason=client_creation_failed");
+                return -1;
+            }
+
+            // The scope probe runs next, and network and cancellation exceptions from it escape
             // InitializeAsync. In that case the client logger and the handshake mark below are
             // never set up.
             await EnsureCheckedOutV3ScopeAsync().ConfigureAwait(false);

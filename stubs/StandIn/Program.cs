@@ -1,7 +1,8 @@
 // Stand-in web server for the servers the project's code talks to, which cannot be had here. One
 // program serves every host that .ci/run and stubs/start.sh map to 127.0.0.1: HTTPS on 443 and
-// 8443 (sign-in, licences, ping), HTTP on 80, 1777 (batch) and 9000 (ECM). STANDIN_DIR names the
-// folder it works in: files/ is served under /files/, records/ gets what the clients sent.
+// 8443 (sign-in, licences, ping), HTTP on 80 (downloads, MC3), 1777 (batch) and 9000 (ECM).
+// STANDIN_DIR names the folder it works in: files/ is served under /files/, mc3/ holds the MC3
+// data, records/ gets what the clients sent.
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
@@ -9,6 +10,7 @@ using System.Text.Json.Nodes;
 var dir = Environment.GetEnvironmentVariable("STANDIN_DIR") ?? "/tmp/standin";
 Directory.CreateDirectory(Path.Combine(dir, "files"));
 Directory.CreateDirectory(Path.Combine(dir, "records"));
+Directory.CreateDirectory(Path.Combine(dir, "mc3"));
 var cert = X509Certificate2.CreateFromPemFile(Path.Combine(dir, "standin.crt"), Path.Combine(dir, "standin.key"));
 
 var builder = WebApplication.CreateBuilder(args);
@@ -25,6 +27,7 @@ var records = new Records(Path.Combine(dir, "records"));
 
 Sso.Map(app, dir, records);
 Downloads.Map(app, Path.Combine(dir, "files"), records);
+Mc3.Map(app, Path.Combine(dir, "mc3"), records);
 
 app.Run();
 

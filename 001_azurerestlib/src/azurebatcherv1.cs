@@ -433,7 +433,7 @@ namespace azurerestlib
 					}
 					else {
 						returnString += @"{""taskId"": """ + caseData[case_nr].taskId +
-										 @""", + ""error"": " + response.StatusCode + @"""}, ";
+										 @""", ""error"": """ + response.StatusCode + @"""}, ";
 					}
 					
 					
@@ -1092,9 +1092,7 @@ namespace azurerestlib
 
 				HttpResponseMessage response = await HagelHttpCall(client, requestUri, 2, "");
 				string responseBody = await response.Content.ReadAsStringAsync();
-				string responseCode = response.StatusCode.ToString();
-				// A status name is never empty, so this method always returns "".
-				if (responseCode == "")
+				if (response.StatusCode == System.Net.HttpStatusCode.OK)
 				{
 					return responseBody;
 				}
@@ -1421,7 +1419,7 @@ namespace azurerestlib
 
 
 
-			catch (StorageException se)
+			catch (AggregateException se) when (se.InnerException is StorageException)
 			{
 				result = -1;
 			}
@@ -1493,7 +1491,7 @@ namespace azurerestlib
 
 
 
-			catch (StorageException se)
+			catch (AggregateException se) when (se.InnerException is StorageException)
 			{
 				result = -1;
 			}
@@ -1520,10 +1518,9 @@ namespace azurerestlib
 					// by about a third, so an encoded chunk still fits in one message.
 					long MAX_PAYLOAD_FILE = getConnection().MaxPayload / 2;
 					long fileBytesLength = downloadFileStream.Length;
-					// The "chunks" header is size / chunkSize + 1, so a file that is an exact
-					// multiple of the chunk size announces one more chunk than is sent. Example:
-					// 200 bytes at 100 per chunk announces 3 chunks but publishes 2.
-					meta.Add("chunks", (fileBytesLength / MAX_PAYLOAD_FILE + 1).ToString());
+					// The "chunks" header is size / chunkSize rounded up: 200 bytes at 100 per
+					// chunk announces and publishes 2 chunks, 250 bytes 3.
+					meta.Add("chunks", ((fileBytesLength + MAX_PAYLOAD_FILE - 1) / MAX_PAYLOAD_FILE).ToString());
 
 					// chunkLength is capped at the file length so a small file is sent in a single
 					// buffer. A zero-length file gives chunkLength 0 and the division in the loop
@@ -1834,9 +1831,7 @@ namespace azurerestlib
 					}
 					else
 					{
-						// GetTypeCode of an enum gives its underlying type, so this returns
-						// "Int32" whatever the status is.
-						return response.StatusCode.GetTypeCode().ToString();
+						return ((int)response.StatusCode).ToString();
 					}
 				}
 

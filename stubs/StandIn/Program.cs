@@ -28,6 +28,8 @@ var records = new Records(Path.Combine(dir, "records"));
 Sso.Map(app, dir, records);
 Downloads.Map(app, Path.Combine(dir, "files"), records);
 Mc3.Map(app, Path.Combine(dir, "mc3"), records);
+// Azurite, on the port stubs/start.sh starts it on.
+Batch.Map(app, "UseDevelopmentStorage=true", records);
 
 app.Run();
 

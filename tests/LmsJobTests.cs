@@ -93,11 +93,11 @@ public class LmsJobTests
             int before = StandIn.Records("telemetry").Count;
             Assert.Equal(-1, await v3.CheckoutAsync(Guid.NewGuid()));
             TrustedClockVerifier.RaiseSecurityEvent();
-            for (int i = 0; i < 100 && StandIn.Records("telemetry").Count == before; i++) Thread.Sleep(100);
+            bool Sent(JToken e) => ((string)e["message"]).StartsWith("action=checkout result=error");
+            for (int i = 0; i < 100 && !StandIn.Records("telemetry").Skip(before).SelectMany(t => t["events"]).Any(Sent); i++) Thread.Sleep(100);
 
-            var sent = StandIn.Records("telemetry").Skip(before).First();
+            var sent = StandIn.Records("telemetry").Skip(before).Single(t => t["events"].Any(Sent));
             Assert.Equal("api-provider", (string)sent["provider"]);
-            Assert.Contains(sent["events"], e => ((string)e["message"]).StartsWith("action=checkout result=error"));
 
             int logouts = StandIn.Records("logout").Count;
             Assert.Equal(0, await v3.LogoutAsync());
@@ -123,6 +123,10 @@ public class LmsJobTests
     [Fact]
     public void TrustedClockVerifiesAndCatchesADeletedState()
     {
+        // As on a machine where the clock was never provisioned.
+        foreach (var record in new[] { TrustedClockProvisioner.GetStatePath(), TrustedClockBirthRecordStore.GetPath() })
+            if (File.Exists(record)) File.Delete(record);
+
         Assert.Equal(0, TrustedClockVerifier.Verify());
         Assert.Equal(0, TrustedClockVerifier.Verify());
 

@@ -22,19 +22,21 @@ if [ ! -f "$dir/standin.crt" ]; then
   cert-sync --quiet /etc/ssl/certs/ca-certificates.crt
 fi
 
-pgrep -f "nats-server.*4444" >/dev/null || nohup nats-server -a 127.0.0.1 -p 4444 > "$dir/nats.log" 2>&1 &
-mkdir -p "$dir/azurite"
-pgrep -f azurite-blob >/dev/null || nohup azurite-blob --blobHost 127.0.0.1 --blobPort 10000 --location "$dir/azurite" \
-  --silent --skipApiVersionCheck > "$dir/azurite.log" 2>&1 &
+up() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
+if ! up 4444; then
+  nohup nats-server -a 127.0.0.1 -p 4444 > "$dir/nats.log" 2>&1 &
+fi
+if ! up 10000; then
+  mkdir -p "$dir/azurite"
+  nohup azurite-blob --blobHost 127.0.0.1 --blobPort 10000 --location "$dir/azurite" --silent \
+    --skipApiVersionCheck > "$dir/azurite.log" 2>&1 &
+fi
 
 pkill -f StandIn.dll && sleep 1 || true
 dotnet build -nologo -v q "$root/stubs/StandIn/StandIn.csproj" >/dev/null
 STANDIN_DIR="$dir" nohup dotnet "$root/stubs/StandIn/bin/Debug/net10.0/StandIn.dll" > "$dir/standin.log" 2>&1 &
 for port in 4444 10000 80 8443 443 1777 9000; do
-  for _ in $(seq 60); do
-    (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break
-    sleep 1
-  done
+  for _ in $(seq 60); do up "$port" && break; sleep 1; done
 done
 curl -sf https://localhost:8443/realms/VENDOR/.well-known/openid-configuration >/dev/null
 echo "stand-ins ready (STANDIN_DIR=$dir)"

@@ -88,7 +88,6 @@ namespace LMS_framework
         /// </summary>
         public bool IsTokenEndpointReachable(string endpoint)
         {
-            if (string.IsNullOrEmpty(endpoint)) return false;
             var key = char.ToUpperInvariant(endpoint[0]) + endpoint.Substring(1) + "Uri";
             return !string.IsNullOrWhiteSpace(_settings[key]?.Value);
         }

@@ -46,10 +46,10 @@ namespace LMS_framework
             _flushPendingOnShutdown = flushPendingOnShutdown;
             _defaultFlushInterval = defaultFlushInterval;
             _criticalFlushInterval = criticalFlushInterval;
-            _maxBatch = Math.Max(1, maxBatch);
+            _maxBatch = maxBatch;
 
             _target = new MethodCallTarget("telemetry_" + Guid.NewGuid().ToString("N"), (e, _) => Collect(e));
-            var config = _logger.Factory.Configuration ?? new NLog.Config.LoggingConfiguration();
+            var config = _logger.Factory.Configuration;
             config.AddRule(LogLevel.Info, LogLevel.Fatal, _target);
             _logger.Factory.Configuration = config;
             _logger.Factory.ReconfigExistingLoggers();
@@ -134,12 +134,8 @@ namespace LMS_framework
         {
             if (_disposed) return;
             _timer.Dispose();
-            var config = _logger.Factory.Configuration;
-            if (config != null)
-            {
-                config.RemoveTarget(_target.Name);
-                _logger.Factory.ReconfigExistingLoggers();
-            }
+            _logger.Factory.Configuration.RemoveTarget(_target.Name);
+            _logger.Factory.ReconfigExistingLoggers();
             if (_flushPendingOnShutdown)
                 Task.Run(FlushAsync).Wait(TimeSpan.FromSeconds(30));
             _disposed = true;

@@ -12,7 +12,7 @@ namespace Tpm2Lib
 {
     public enum Behavior { Strict }
 
-    public enum TpmRc : uint { Success = 0, Retry = 0x922 }
+    public enum TpmRc : uint { Retry = 0x922 }
 
     public enum TpmAlgId : ushort { Sha256 = 0x000B, Aes = 0x0006, Cfb = 0x0043 }
 
@@ -41,11 +41,7 @@ namespace Tpm2Lib
     {
         public TbsDevice(bool hasRM) { }
 
-        public override void Connect()
-        {
-            if (!File.Exists("/proc/uptime"))
-                throw new TpmException(TpmRc.Success, "no TPM on this machine");
-        }
+        public override void Connect() { }
 
         public override void Close() { }
     }

@@ -13,8 +13,8 @@ public static class Downloads
         var types = new FileExtensionContentTypeProvider();
         app.MapGet("/files/{**path}", (string path) =>
         {
-            var full = Path.GetFullPath(Path.Combine(files, path));
-            if (!full.StartsWith(Path.GetFullPath(files)) || !File.Exists(full)) return Results.NotFound();
+            var full = DataFiles.Under(files, path);
+            if (full == null) return Results.NotFound();
             return Results.File(full, types.TryGetContentType(full, out var type) ? type : "application/octet-stream");
         });
 

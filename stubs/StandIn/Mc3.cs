@@ -36,11 +36,7 @@ public static class Mc3
         var api = app.MapGroup("/mc3/api").AddEndpointFilter(async (context, next) =>
             tokens.ContainsKey(Bearer(context.HttpContext.Request)) ? await next(context) : Results.Unauthorized());
 
-        string DataFile(params string[] parts)
-        {
-            var full = Path.GetFullPath(Path.Combine(new[] { data }.Concat(parts).ToArray()));
-            return full.StartsWith(Path.GetFullPath(data)) && File.Exists(full) ? full : null;
-        }
+        string DataFile(params string[] parts) => DataFiles.Under(data, parts);
 
         api.MapGet("/designmodels/{dm}/revisions/{rev}/entities", (string dm, string rev, string types) =>
         {

@@ -34,6 +34,18 @@ Batch.Map(app, "UseDevelopmentStorage=true", records);
 app.Run();
 
 /// <summary>
+/// The file that parts name under root, or null when it does not exist or lies outside root.
+/// </summary>
+public static class DataFiles
+{
+    public static string Under(string root, params string[] parts)
+    {
+        var full = Path.GetFullPath(Path.Combine(new[] { root }.Concat(parts).ToArray()));
+        return full.StartsWith(Path.GetFullPath(root)) && File.Exists(full) ? full : null;
+    }
+}
+
+/// <summary>
 /// Appends what the clients sent, one JSON object a line, to records/NAME.jsonl.
 /// </summary>
 public sealed class Records(string folder)

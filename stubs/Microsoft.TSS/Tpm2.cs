@@ -165,11 +165,12 @@ namespace Tpm2Lib
         {
             // The endorsement seed of this machine: its machine id, so the key is the same on every call.
             byte[] seed = Encoding.UTF8.GetBytes(File.ReadAllText("/etc/machine-id").Trim());
+            byte[] template = seed.Concat(inPublic.GetTpmRepresentation()).ToArray();
             byte[] modulus;
             using (var sha = SHA256.Create())
             {
                 modulus = Enumerable.Range(0, inPublic.Parameters.KeyBits / 256)
-                    .SelectMany(i => sha.ComputeHash(seed.Concat(inPublic.GetTpmRepresentation()).Concat(BitConverter.GetBytes(i)).ToArray()))
+                    .SelectMany(i => sha.ComputeHash(template.Concat(BitConverter.GetBytes(i)).ToArray()))
                     .ToArray();
             }
             outPublic = new TpmPublic(inPublic.NameAlg, inPublic.ObjectAttributes, null, inPublic.Parameters, new Tpm2bPublicKeyRsa(modulus));

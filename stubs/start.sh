@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts the stand-ins (see README): maps the hosts the code names to this machine, makes and trusts
 # the stand-ins' certificate, then starts nats-server (port 4444), Azurite (blob storage, port
-# 10000) and the stand-in web server in the background.
+# 10000) and the stand-in web server in the background, whose process id goes to standin.pid.
 # STANDIN_DIR (default /tmp/standin) is its working folder: files/ is served, records/ is written.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
@@ -32,9 +32,15 @@ if ! up 10000; then
     --skipApiVersionCheck > "$dir/azurite.log" 2>&1 &
 fi
 
-pkill -f StandIn.dll && sleep 1 || true
+# Stops only the stand-in this script started earlier (its id is kept in standin.pid).
+pid=$(cat "$dir/standin.pid" 2>/dev/null || true)
+if [ -n "$pid" ] && grep -qa StandIn.dll "/proc/$pid/cmdline" 2>/dev/null; then
+  kill "$pid"
+  while kill -0 "$pid" 2>/dev/null; do sleep 0.2; done
+fi
 dotnet build -nologo -v q "$root/stubs/StandIn/StandIn.csproj" >/dev/null
 STANDIN_DIR="$dir" nohup dotnet "$root/stubs/StandIn/bin/Debug/net10.0/StandIn.dll" > "$dir/standin.log" 2>&1 &
+echo $! > "$dir/standin.pid"
 for port in 4444 10000 80 8443 443 1777 9000; do
   for _ in $(seq 60); do up "$port" && break; sleep 1; done
 done

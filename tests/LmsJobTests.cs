@@ -150,7 +150,11 @@ public class LmsJobTests
         var (auth, v3) = await SignedInAsync();
         using (auth) using (v3)
         {
-            Process.Start("pkill", "-f StandIn.dll").WaitForExit();
+            using (var standIn = Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(StandIn.Dir, "standin.pid")))))
+            {
+                standIn.Kill();
+                standIn.WaitForExit();
+            }
             try
             {
                 int rc = await v3.CheckoutAsync(Guid.NewGuid());

@@ -23,6 +23,8 @@ public class DownloadLibJobTests
 
         Assert.Equal("{\"httpCode\": 200, \"message\":\"hello\"}", HttpLib.HttpDoCall(StandIn.FilesUrl + name, 1, ""));
         Assert.Equal("{\"httpCode\": 404}", HttpLib.HttpDoCall(StandIn.FilesUrl + "missing.txt", 1, ""));
+        string body = "{\"a\": \"b\\\\c\"}\n";
+        Assert.Equal(body, (string)JObject.Parse(HttpLib.HttpDoCall(StandIn.FilesUrl + StandIn.Serve(".json", Encoding.UTF8.GetBytes(body)), 1, ""))["message"]);
         Assert.Equal("{\"httpCode\": 200, \"message\":\"POST received\"}", HttpLib.HttpDoCall("http://localhost/calls/" + callId, 2, "{\"a\":1}"));
         HttpLib.HttpDoCall("http://localhost/calls/" + callId, 3, "");
         HttpLib.HttpDoCall("http://localhost/calls/" + callId, 4, "{\"b\":2}");
@@ -76,6 +78,7 @@ public class DownloadLibJobTests
         string dir = StandIn.NewTempDir();
         Assert.Equal(-(int)System.Net.WebExceptionStatus.ProtocolError,
             DownloadDatabases.IDADownloadDatabase(DatabaseArgs(dir, StandIn.FilesUrl + "missing.zip")));
+        Assert.Equal(-1, DownloadDatabases.IDADownloadDatabase(DatabaseArgs(dir, StandIn.FilesUrl + StandIn.Serve(".zip", Encoding.UTF8.GetBytes("not a zip")))));
 
         string done = Path.Combine(dir, "db", "done.txt");
         File.WriteAllText(done, "Finished");
@@ -103,6 +106,13 @@ public class DownloadLibJobTests
         Assert.Equal(4096, new FileInfo(saved).Length);
         var report = Assert.Single(StandIn.Records("progress"), r => (string)r["session_id"] == session);
         Assert.Equal((StandIn.FilesUrl + name, 100.0), ((string)report["url"], (double)report["progress"]));
+
+        // ECM refuses a report with no session; the download still finishes.
+        File.Delete(saved);
+        var unreported = System.Threading.Tasks.Task.Run(() => DownloadDatabases.IDADownloadFiles(args, ""));
+        Assert.True(unreported.Wait(10000));
+        Assert.Equal(0, unreported.Result);
+        Assert.Equal(4096, new FileInfo(saved).Length);
     }
 
     [Fact]
@@ -121,6 +131,9 @@ public class DownloadLibJobTests
         Assert.Equal("icd", File.ReadAllText(dir + "swegonpoll.txt"));
         Assert.Equal(-(int)System.Net.WebExceptionStatus.ProtocolError,
             ZenrilixDownloadProducts.ZenrilixPollICD(new JObject { ["call"] = StandIn.FilesUrl + "missing.icd", ["folder"] = dir }.ToString()));
+        var noCall = System.Threading.Tasks.Task.Run(() => ZenrilixDownloadProducts.ZenrilixPollICD(new JObject { ["folder"] = dir }.ToString()));
+        Assert.True(noCall.Wait(5000));
+        Assert.Equal(-2, noCall.Result);
     }
 
     [Fact]

@@ -57,9 +57,9 @@ namespace DownloadLib
             byte[] HashValue = HashTool.ComputeHash(Data);
 
             bool result = false;
-            byte[] Signature = Convert.FromBase64String(signature);
             try
             {
+                byte[] Signature = Convert.FromBase64String(signature);
                 using (var rsa = new RSACryptoServiceProvider())
                 {
                     rsa.FromXmlString("<RSAKeyValue><Modulus>2xLdYf4IBM8Ziz2XbrmvJvakqb9wIRyG+5iTGaPMruNeUZ35Gv9pAQgk4bWnY/MH6hsxK0BqvhiobJW5Dgc/CnAD21artsCYXj660ASyP28oH91EcxGl4QRZ0RTcjjeKI8LxLewwxLzenoSlsXblpWWJE9zYRiUTDjE8o41ytIE=</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");

@@ -23,7 +23,7 @@ namespace DownloadLib
 
         public static string HttpDoCall(string request, int callType, string postData)
         {
-            TextWriterTraceListener debugFile = new TextWriterTraceListener(
+            using TextWriterTraceListener debugFile = new TextWriterTraceListener(
                 System.IO.Path.GetTempPath() + "idahttpcalldebug.txt", "Debug");
             string jsonObject = "";
 
@@ -59,7 +59,7 @@ namespace DownloadLib
                 if (response2.StatusCode == HttpStatusCode.OK)
                 {
                     res = "{\"httpCode\": " + ((int)response2.StatusCode).ToString() +
-                        ", \"message\":\"" + responseString + "\"}";
+                        ", \"message\":" + JsonConvert.ToString(responseString) + "}";
                 }
                 else
                 {
@@ -120,6 +120,7 @@ namespace DownloadLib
                 catch (Exception e)
                 {
                     debugFile.WriteLine(e.ToString());
+                    throw;
                 }
 
                 httpRequestMessage = new HttpRequestMessage(System.Net.Http.HttpMethod.Post, request);
@@ -195,7 +196,12 @@ namespace DownloadLib
                 WebClient web = new WebClient();
                 web.BaseAddress = callbackUrl;
                 web.Headers[HttpRequestHeader.ContentType] = "application/json";
-                web.UploadString("", postData);
+                // Only a finished download reports 100; a report that fails does not stop it.
+                try
+                {
+                    if (e.Error == null && !e.Cancelled) web.UploadString("", postData);
+                }
+                catch (WebException) { }
                 base.OnDownloadFileCompleted(e);
                 done = true;
             }
@@ -203,7 +209,8 @@ namespace DownloadLib
             {
                 timeSinceEvent.Stop();
 
-                if (timeSinceEvent.ElapsedTicks / Stopwatch.Frequency > 2)
+                // With no content length the total is -1, so no percentage is reported.
+                if (timeSinceEvent.ElapsedTicks / Stopwatch.Frequency > 2 && e.TotalBytesToReceive > 0)
                 {
                     timeSinceEvent = System.Diagnostics.Stopwatch.StartNew();
 
@@ -214,7 +221,8 @@ namespace DownloadLib
                     WebClient web = new WebClient();
                     web.BaseAddress = callbackUrl;
                     web.Headers[HttpRequestHeader.ContentType] = "application/json";
-                    web.UploadString("", postData);
+                    try { web.UploadString("", postData); }
+                    catch (WebException) { }
                 }
                 else
                 {
@@ -317,9 +325,10 @@ namespace DownloadLib
             }
             catch (AggregateException ae)
             {
-                TextWriterTraceListener debugFile = new TextWriterTraceListener(System.IO.Path.GetTempPath() +
+                using TextWriterTraceListener debugFile = new TextWriterTraceListener(System.IO.Path.GetTempPath() +
                     debugFilePath, "Debug");
                 debugFile.WriteLine(ae.ToString());
+                ret = -1;
             }
             return ret;
         }
@@ -334,7 +343,7 @@ namespace DownloadLib
             }
             catch (AggregateException ae)
             {
-                TextWriterTraceListener debugFile = new TextWriterTraceListener(System.IO.Path.GetTempPath() +
+                using TextWriterTraceListener debugFile = new TextWriterTraceListener(System.IO.Path.GetTempPath() +
                     debugFilePath, "Debug");
                 debugFile.WriteLine(ae.ToString());
             }
@@ -342,7 +351,7 @@ namespace DownloadLib
         }
         private static async Task<int> IDADownloadDatabaseAsync(List<urlNames> urlnames, string dbFileFolder, string dataFileFolder)
         {
-            TextWriterTraceListener debugFile = new TextWriterTraceListener(
+            using TextWriterTraceListener debugFile = new TextWriterTraceListener(
                 System.IO.Path.GetTempPath() + debugFilePath, "Debug");
 
             // Create a done.txt file marking that we have finished downloading
@@ -431,7 +440,13 @@ namespace DownloadLib
 
                         // Copy the .lsp file we need to the Productdatabase
                         // Product- and datafolders are regularly cleaned up when an update arrives
-                        var lspfile = lspfiles.First();
+                        var lspfile = lspfiles.FirstOrDefault();
+                        if (lspfile == null)
+                        {
+                            Directory.Delete(unzipSubFolder, true);
+                            File.Delete(zipFile);
+                            return (-2);
+                        }
                         var desclspfile = dbSubFolder + Path.GetFileName(lspfile);
                         try
                         {
@@ -445,6 +460,7 @@ namespace DownloadLib
                         }
                         catch (Exception)
                         {
+                            return (-3);
                         }
                         foreach (var datafile in datafiles) 
                         {

@@ -15,8 +15,9 @@ namespace DownloadLib {
         }
 
         private static async Task<string> ZenrilixCallProductChooserServiceAsync(string call, string dbFileFolder) {
-            using (HttpClient client = new HttpClient()) {
-                return ((await HttpCall(client, call, 1, "", dbFileFolder)).Content.ToString());
+            using (HttpClient client = new HttpClient())
+            using (HttpResponseMessage response = await HttpCall(client, call, 1, "", dbFileFolder)) {
+                return await response.Content.ReadAsStringAsync();
             }
         }
 
@@ -60,12 +61,12 @@ namespace DownloadLib {
                         client.DownloadFile(indata.call, filePath);
                     } catch (WebException e) {
                         return -(int)e.Status;
-                    } catch (ArgumentNullException e) {
+                    } catch (ArgumentNullException) {
                         // Address is NULL??
-                        e.ToString();
-                    } catch (NotSupportedException e) {
+                        return -2;
+                    } catch (NotSupportedException) {
                         // Not supported protocol
-                        e.ToString();
+                        return -2;
                     }
                 }
                 while(!File.Exists(filePath));

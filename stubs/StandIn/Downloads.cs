@@ -1,5 +1,6 @@
 // Stand-in for the download, ping and ECM hosts that DownloadLib and azurerestlib call: the ping
-// paths answer, /files/ serves the folder the run names, and ECM records what it is told.
+// paths answer, /files/ serves the folder the run names, and ECM records what it is told (a
+// progress report must name its session).
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.StaticFiles;
 
@@ -33,9 +34,12 @@ public static class Downloads
             return Results.Text(request.Method + " received");
         });
 
+        // A progress report that names no session is refused.
         app.MapPost("/esbo/ReportDownloadProgress", async (HttpRequest request) =>
         {
-            records.Add("progress", await JsonNode.ParseAsync(request.Body));
+            var report = await JsonNode.ParseAsync(request.Body);
+            if (string.IsNullOrEmpty((string)report["session_id"])) return Results.BadRequest();
+            records.Add("progress", report);
             return Results.Ok();
         });
         app.MapPost("/esbo/StartSimulation", async (HttpRequest request) =>

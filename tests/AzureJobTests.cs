@@ -68,11 +68,16 @@ public class AzureJobTests
         Assert.Equal("", AzureBatch.HagelDeleteTask(jobId, "4"));
         Assert.Equal("", AzureBatch.PollAzureBatch(jobId));
         Assert.Equal("completed", (string)JObject.Parse(AzureBatch.HagelTerminateJob(jobId))["state"]);
+        // Cases with no file are created as tasks without resource files, several through one client.
+        var noFile = new JObject { ["case_path"] = "", ["case_name"] = "" };
+        string several = AzureBatch.SubmitAzureBatch(session, new JArray(noFile, new JObject(noFile)).ToString(), "pool1", job.ToString(), 7, 1, "", 0, 0, 0, "");
+        Assert.Contains("{\"taskId\": \"8\", \"savePath\": \"/8/output/packedCase.7z\"}", several);
         AzureBatch.HagelDeleteJob(jobId);
 
         Assert.Equal("Gone", AzureBatch.PollAzureBatch(jobId));
         Assert.Equal("gone", AzureBatch.HagelGetFileFromTask(jobId, "4", "input/office.idm", target));
-        string failed = AzureBatch.SubmitAzureBatch(session, cases, "pool1", job.ToString(), 1, 1, "", 0, 0, 0, "");
+        Assert.StartsWith("{exception:", AzureBatch.SubmitAzureBatch(session, cases, "pool1", job.ToString(), 1, 1, "", 0, 0, 0, ""));
+        string failed = AzureBatch.SubmitAzureBatch(session, new JArray(noFile).ToString(), "pool1", job.ToString(), 1, 1, "", 0, 0, 0, "");
         string entry = failed.Substring(failed.IndexOf("[") + 1).TrimEnd(']', '}', ' ', ',') + "}";
         Assert.Equal("Gone", (string)JObject.Parse(entry)["error"]);
     }
@@ -136,6 +141,12 @@ public class AzureJobTests
             Assert.EndsWith(";answer to q", Encoding.UTF8.GetString(AzureBatch.requestNATS(topic + ".ask", "q", 5000)));
         }
         Assert.Empty(AzureBatch.requestNATS(topic + ".nobody", "q", 300));
+
+        // Another URL replaces the connection; the topic is subscribed anew on it.
+        Assert.Equal(0, AzureBatch.connectNATS("nats://127.0.0.1:4444"));
+        Assert.Equal(0, AzureBatch.subscribeNATS(topic));
+        AzureBatch.publishNATS(topic, "again");
+        Assert.Equal("again", Encoding.UTF8.GetString(Received(1).Single().data));
 
         Assert.Equal(0, AzureBatch.unsubscribeNATS(topic));
         AzureBatch.publishNATS(topic, "lost");

@@ -69,7 +69,7 @@ namespace azurerestlib
 						q.Enqueue(args.Message);
 					else
 					{
-						var mylog = new TextWriterTraceListener(System.IO.Path.GetTempPath() + "idaazuredebug.txt", "Debug");
+						using var mylog = new TextWriterTraceListener(System.IO.Path.GetTempPath() + "idaazuredebug.txt", "Debug");
 						mylog.WriteLine("Lost Messages:");
 						mylog.WriteLine(args.Message.ToString());
 						mylog.Flush();
@@ -319,9 +319,9 @@ namespace azurerestlib
 			List<HagelInputFilesV1> caseFiles = JsonConvert.DeserializeObject<List<HagelInputFilesV1>>(cases);
 			var system = JsonConvert.DeserializeObject<HagelJobCreateResponseV1>(jobStruct);
 
-			// A job structure with an empty id, for example after a failed create, stops the
-			// upload. A null id, as left by the empty default response, does not match here.
-			if (system.id == "")
+			// A job structure with an empty or null id, for example after a failed create, stops
+			// the upload.
+			if (string.IsNullOrEmpty(system.id))
 				return "{\"error\": \"Could not upload files.\"}";
             
 			string msg = await HagelCreateTasks(caseFiles, poolID, system, taskPosStart, type, runString, saveLevel, packOnce, firstSubm, savInpCas, sessionId);
@@ -548,9 +548,7 @@ namespace azurerestlib
 			var date = DateTime.UtcNow.ToString("R");
 			requestMessage.Headers.Date = DateTimeOffset.Parse(date);
 
-			// The header is added to the client's defaults, so it is sent again on every call made
-			// with the same client. The Hagel methods each use a fresh client.
-			client.DefaultRequestHeaders.Add("API-Version", hagelAPIVersion);
+			requestMessage.Headers.Add("API-Version", hagelAPIVersion);
 
 			string token = HagelGetAuthToken();
 			requestMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
@@ -734,8 +732,7 @@ namespace azurerestlib
 			var blobData2 = containerBlob.GetBlockBlobReference(blobName2);
 			string blobSasUri = string.Format("{0}{1}", blobData.Uri, job.sasToken);
 			string blobSasUri2 = string.Format("{0}{1}", blobData2.Uri, job.sasToken); 
-			// The upload failure is swallowed, so a task can still be created pointing at a blob
-			// that was never uploaded.
+			// An upload failure is thrown on, so no task is created pointing at a missing blob.
 			if (packOnce == 1) {
 				if (firstSubm == 1) {
 					await blobData.UploadFromFileAsync(filePath.filePath);
@@ -749,15 +746,14 @@ namespace azurerestlib
                     
 				}
 				catch (StorageException e) {
-					e.ToString();
-                    
+					throw;
 				}
 			}
 			try {
 				await blobData2.UploadTextAsync(scriptFile); 
 			}
 			catch (StorageException e) { 
-				e.ToString();
+				throw;
 			}
 
 			returnFiles.Add(new ResourceFile(blobSasUri, blobName));
@@ -1295,8 +1291,7 @@ namespace azurerestlib
 			{
 
 				// Only one connection is kept. Passing a different URL drains and replaces it, and
-				// all queued messages are dropped. Existing subscriptions stay in the dictionary
-				// and point at the old, disposed connection.
+				// all queued messages and subscriptions are dropped, so topics are subscribed anew.
 				if (c == null)
 					c = cf.CreateConnection(_natsUrl);
 				else if (c.ConnectedUrl != _natsUrl)
@@ -1309,6 +1304,7 @@ namespace azurerestlib
 						{
 							messages.Clear();
 						}
+					lock (subscriptions) { subscriptions.Clear(); }
 				}
 			}
 			catch (Exception ex)

@@ -1,5 +1,5 @@
 // Stand-in for the batch service ("Hagel" API v1 on port 1777), which commands other machines and
-// is not rebuilt: it runs nothing. Containers and jobs it creates are real containers in Azurite
+// is not rebuilt: it runs nothing. It takes calls for API version 1 only. Containers and jobs it creates are real containers in Azurite
 // with SAS tokens it makes; tasks are recorded (records/batch-tasks.jsonl) and kept in memory with
 // their state for polling; the task-files route lists the job's blobs under the task and streams
 // one when the path names a file.
@@ -30,8 +30,11 @@ public static class Batch
             return (container.Uri.ToString(), sas.Query);
         }
 
+        // Every call names API version 1 in its API-Version header.
         var api = app.MapGroup("/api").AddEndpointFilter(async (context, next) =>
-            context.HttpContext.Connection.LocalPort == 1777 ? await next(context) : Results.NotFound());
+            context.HttpContext.Connection.LocalPort != 1777 ? Results.NotFound()
+            : context.HttpContext.Request.Headers["API-Version"] != "1" ? Results.BadRequest()
+            : await next(context));
 
         api.MapPost("/containers", async (JsonObject body) =>
         {

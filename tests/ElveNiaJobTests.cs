@@ -112,5 +112,15 @@ public class ElveNiaJobTests
         Assert.Equal(new[] { "ESBO_SS", "ESBO_CR" }, second["Psets"].Select(p => (string)p["PSetId"]));
         Assert.Equal(JTokenType.Null, second["Psets"][0]["Props"][0]["V"].Type);
         Assert.Equal("", elveNiaFunctions.exportSpaceData(dm, "s3", "office", 1, "rev", 0, 1, 0, 0, 0, 0, 0, 0, 0, 0, 0, 20, 26, 5, 8, 1.2, 10));
+
+        // A start that fails (signed out) keeps no id; a new type 0 replaces an unclosed transaction.
+        string Export(long type) => elveNiaFunctions.exportSpaceData(dm, "s1", "office", type, "loads", 0, 1, 0, 0, 0, 0, 0, 0, 0, 0, 0, 20, 26, 5, 8, 1.2, 10);
+        elveNiaFunctions.magiCadLogout();
+        Assert.Equal("", Export(0));
+        Assert.Equal(0, elveNiaFunctions.magiCadLogin(ConfigUrl));
+        Assert.Equal(("Ok", "Ok", "Ok"), (Export(0), Export(0), Export(2)));
+        var later = StandIn.Records("mc3-transactions").Where(t => (string)t["designModelId"] == dm).Skip(4).ToList();
+        Assert.Equal(new[] { "start", "update", "start", "update", "update", "end" }, later.Select(t => (string)t["action"]));
+        Assert.Single(later.Skip(2).Select(t => (string)t["transactionId"]).Distinct());
     }
 }

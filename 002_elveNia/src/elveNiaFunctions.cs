@@ -31,8 +31,7 @@ namespace elveNia
         private static ConnectorAuthManager savedAuthManager;
 
         /// <summary>
-        /// Each entry is a pair: [0] design model id, [1] transaction id. Duplicates for a model
-        /// are possible, and lookups return the first match.
+        /// Each entry is a pair: [0] design model id, [1] transaction id, one entry per model.
         /// </summary>
         private static List<List<string>> savedTransactions = new List<List<string>>();
 
@@ -188,8 +187,7 @@ namespace elveNia
         {
             var mc3Service = new MC3ApiService(ConfigManager.Instance.MC3ApiUrl, savedSession.GetAccessToken(), ProjectSourceId.REVIT);
 
-            // floorIds is a ';'-separated list. Matching uses substring Contains, so an id is kept
-            // if any entry contains it, and an empty storey id matches every entry.
+            // floorIds is a ';'-separated list, and an id is kept if it is one of its entries.
             var floorIdsArray = floorIds.Split(';');
 
             var result = new OperationResult();
@@ -216,7 +214,7 @@ namespace elveNia
                 {
                     // The container's floor is taken from its first storey id only. A container
                     // with no storey ids throws here.
-                    if (!floorIdsArray.Any(fl => fl.Contains(container.StoreyIds[0])))
+                    if (!floorIdsArray.Contains(container.StoreyIds[0]))
                     {
                         continue;
                     }
@@ -240,7 +238,7 @@ namespace elveNia
             List<McSpace> spaceList = new List<McSpace>(mcSpaces);
             foreach (var space in spaceList)
             {
-                if (!floorIdsArray.Any(fl => fl.Contains(space.StoreyId)))
+                if (!floorIdsArray.Contains(space.StoreyId))
                 {
                     mcSpaces.Remove(space);
                 }
@@ -259,7 +257,7 @@ namespace elveNia
             List<McBuildingStorey> buildingStoreyList = new List<McBuildingStorey>(mcBuildingStoreys);
             foreach (var storey in buildingStoreyList)
             {
-                if (!floorIdsArray.Any(fl => fl.Contains(storey.EntityId)))
+                if (!floorIdsArray.Contains(storey.EntityId))
                 {
                     mcBuildingStoreys.Remove(storey);
                 }
@@ -330,8 +328,8 @@ namespace elveNia
             List<MC3.MCConnector.ApiClient.Model.MEP.McServiceAhu> mcServiceAhuList = new List<MC3.MCConnector.ApiClient.Model.MEP.McServiceAhu>(mcServiceAhus);
             foreach (var ahu in mcServiceAhuList)
             {
-                // Substring matching against the ';'-separated ahuIds, as with floor ids.
-                if (!ahuIdsArray.Any(fl => fl.Contains(ahu.EntityId)))
+                // Kept if it is one of the ';'-separated ahuIds, as with floor ids.
+                if (!ahuIdsArray.Contains(ahu.EntityId))
                 {
                     mcServiceAhus.Remove(ahu);
                 }
@@ -419,9 +417,9 @@ namespace elveNia
             if (spaceDataType == 0)
             {
                 // A spaceDataType of 0 opens a new transaction for this design model and stores
-                // its id. If a stored id already exists for the model, the older entry is found
-                // first and is the one used below.
+                // its id in place of any id stored earlier for the model.
                 trID = mc3Service.StartTransaction(designModelId, revisionDescription, false, string.Empty, result1);
+                deleteSavedTransaction(designModelId);
                 addSavedTransaction(designModelId, trID);
             }
             // Later calls for the same model reuse the id stored under that model, so

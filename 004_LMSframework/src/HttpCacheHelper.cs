@@ -352,11 +352,13 @@ namespace LMS_framework
         }
 
         /// <summary>
-        /// Only the main file is removed; any leftover .bak or .tmp for this key is kept.
+        /// The main file and any leftover .bak are removed, so the reader cannot restore the
+        /// session; a leftover .tmp for this key is kept.
         /// </summary>
         public static void RemoveSessionInfo(string uuidString)
         {
             string filePath = GetCacheFilePath(uuidString);
+            string backupPath = filePath + ".bak";
 
             using var mutex = new Mutex(false, MutexName);
             try { mutex.WaitOne(); }
@@ -366,6 +368,8 @@ namespace LMS_framework
             {
                 if (File.Exists(filePath))
                     File.Delete(filePath);
+                if (File.Exists(backupPath))
+                    File.Delete(backupPath);
             }
             finally
             {

@@ -112,6 +112,8 @@ public class DownloadLibJobTests
         var unreported = System.Threading.Tasks.Task.Run(() => DownloadDatabases.IDADownloadFiles(args, ""));
         Assert.True(unreported.Wait(10000));
         Assert.Equal(0, unreported.Result);
+        string missing = new JObject { ["urlnames"] = new JArray(new JObject { ["name"] = "missing.idm", ["url"] = StandIn.FilesUrl + "missing.idm" }) }.ToString();
+        Assert.Equal(-(int)System.Net.WebExceptionStatus.ProtocolError, DownloadDatabases.IDADownloadFiles(missing, session));
         Assert.Equal(4096, new FileInfo(saved).Length);
     }
 

@@ -176,6 +176,7 @@ namespace DownloadLib
 
             public string downloadUrl;
             public bool done;
+            public Exception error;
             public string sessionId;
             public WebClientWithProgress(string _callbackUrl)
             {
@@ -203,6 +204,7 @@ namespace DownloadLib
                 }
                 catch (WebException) { }
                 base.OnDownloadFileCompleted(e);
+                error = e.Error;
                 done = true;
             }
             protected override void OnDownloadProgressChanged(DownloadProgressChangedEventArgs e)
@@ -546,6 +548,8 @@ namespace DownloadLib
                         client.done = false;
                         client.DownloadFileAsync(uri, zipFile);
                         while (!client.done) System.Threading.Thread.Sleep(20);
+                        // A failed download is thrown here, so its status is returned below.
+                        if (client.error != null) throw client.error;
                     }
                     catch (System.Net.WebException e)
                     {

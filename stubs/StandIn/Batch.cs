@@ -1,8 +1,8 @@
 // Stand-in for the batch service ("Hagel" API v1 on port 1777), which commands other machines and
-// is not rebuilt: it runs nothing. It takes calls for API version 1 only. Containers and jobs it creates are real containers in Azurite
-// with SAS tokens it makes; tasks are recorded (records/batch-tasks.jsonl) and kept in memory with
-// their state for polling; the task-files route lists the job's blobs under the task and streams
-// one when the path names a file.
+// is not rebuilt: it runs nothing. It takes calls for API version 1 only. Containers and jobs it
+// creates are real containers in Azurite with SAS tokens it makes; tasks are recorded
+// (records/batch-tasks.jsonl) and kept in memory with their state for polling; the task-files route
+// lists the job's blobs under the task and streams one when the path names a file.
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using Azure.Storage.Blobs;

@@ -9,7 +9,7 @@ using Xunit;
 public class SeedLmsTokenTests
 {
     private static readonly string ExeDir = Path.GetFullPath(
-        Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../003_part/bin/Debug/net48"));
+        Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../SeedLmsToken/bin/Debug/net48"));
 
     private static (int, string) Run(string args, string user = "", string password = "")
     {

@@ -102,9 +102,7 @@ namespace elveNia
                 return "";
             }
 
-            var jsonString = JsonConvert.SerializeObject(mc3Projects, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-
-            return jsonString;
+            return JsonConvert.SerializeObject(mc3Projects, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
         }
 
         public static string getMC3DesignModels(string projectId)
@@ -119,16 +117,14 @@ namespace elveNia
             }
             // Iterates over a copy so that removing non-energy ("EGY") models does not invalidate
             // the enumerator.
-            foreach (var mDesignModel in (new List<DesignModelInfo>(designModelInfos)))
+            foreach (var designModel in new List<DesignModelInfo>(designModelInfos))
             {
-                if (!mDesignModel.DisciplineId.Equals("EGY"))
+                if (!designModel.DisciplineId.Equals("EGY"))
                 {
-                    designModelInfos.Remove(mDesignModel);
+                    designModelInfos.Remove(designModel);
                 }
             }
-            var jsonString = JsonConvert.SerializeObject(designModelInfos, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-
-            return jsonString;
+            return JsonConvert.SerializeObject(designModelInfos, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
         }
 
         public static string getMC3DesignModelRevisions(string designModelId)
@@ -141,9 +137,7 @@ namespace elveNia
                 return "";
             }
 
-            var jsonString = JsonConvert.SerializeObject(revisions, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-
-            return jsonString;
+            return JsonConvert.SerializeObject(revisions, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
         }
 
         public static string getMC3DesignModelRevisionStories(string designModelId, int revisionNumber)
@@ -156,9 +150,7 @@ namespace elveNia
                 return "";
             }
 
-            var jsonString = JsonConvert.SerializeObject(mcBuildingStoreys, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-
-            return jsonString;
+            return JsonConvert.SerializeObject(mcBuildingStoreys, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
         }
 
         public static string getMC3DesignModelRevisionAHUsAll(string designModelId, int revisionNumber)
@@ -166,14 +158,12 @@ namespace elveNia
             var mc3Service = new MC3ApiService(ConfigManager.Instance.MC3ApiUrl, savedSession.GetAccessToken(), ProjectSourceId.REVIT);
 
             var result = new OperationResult();
-            if (!mc3Service.GetServiceAhus(designModelId, revisionNumber, out List<MC3.MCConnector.ApiClient.Model.MEP.McServiceAhu> mcServiceAhus, result))
+            if (!mc3Service.GetServiceAhus(designModelId, revisionNumber, out List<McServiceAhu> mcServiceAhus, result))
             {
                 return "";
             }
 
-            var jsonString = JsonConvert.SerializeObject(mcServiceAhus, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-
-            return jsonString;
+            return JsonConvert.SerializeObject(mcServiceAhus, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
         }
 
         /// <summary>
@@ -229,8 +219,8 @@ namespace elveNia
                 }
             }
 
-            var result1 = new OperationResult();
-            if (!mc3Service.GetSpaces(designModelId, revisionNumber, out List<McSpace> mcSpaces, result1))
+            var spacesResult = new OperationResult();
+            if (!mc3Service.GetSpaces(designModelId, revisionNumber, out List<McSpace> mcSpaces, spacesResult))
             {
                 return "";
             }
@@ -244,12 +234,12 @@ namespace elveNia
                 }
             }
 
-            var jsonStr1 = JsonConvert.SerializeObject(mcSpaces, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
+            var spacesJson = JsonConvert.SerializeObject(mcSpaces, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
             // Writes to a fixed per-model name, so a later export for the same model replaces it.
-            File.WriteAllText(Path.Combine(saveFilePath, designModelId + "_spaces.json"), jsonStr1);
+            File.WriteAllText(Path.Combine(saveFilePath, designModelId + "_spaces.json"), spacesJson);
 
-            var result2 = new OperationResult();
-            if (!mc3Service.GetStoreysFromDesignModel(designModelId, out List<McBuildingStorey> mcBuildingStoreys, revisionNumber, result2))
+            var storeysResult = new OperationResult();
+            if (!mc3Service.GetStoreysFromDesignModel(designModelId, out List<McBuildingStorey> mcBuildingStoreys, revisionNumber, storeysResult))
             {
                 return "";
             }
@@ -263,8 +253,8 @@ namespace elveNia
                 }
             }
 
-            var jsonStr2 = JsonConvert.SerializeObject(mcBuildingStoreys, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-            File.WriteAllText(Path.Combine(saveFilePath, designModelId + "_stories.json"), jsonStr2);
+            var storeysJson = JsonConvert.SerializeObject(mcBuildingStoreys, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
+            File.WriteAllText(Path.Combine(saveFilePath, designModelId + "_stories.json"), storeysJson);
 
             return "Ok";
         }
@@ -290,7 +280,7 @@ namespace elveNia
 
             // This reuses the first OperationResult, so any state from the entity call carries
             // into this one.
-            if (!mc3Service.GetServiceAhus(designModelId, revisionNumber, out List<MC3.MCConnector.ApiClient.Model.MEP.McServiceAhu> mcServiceAhus, result))
+            if (!mc3Service.GetServiceAhus(designModelId, revisionNumber, out List<McServiceAhu> mcServiceAhus, result))
             {
                 return "";
             }
@@ -319,13 +309,13 @@ namespace elveNia
                 }
             }
 
-            var result2 = new OperationResult();
-            if (!mc3Service.GetSpaces(designModelId, revisionNumber, out List<McSpace> mcSpaces, result2))
+            var spacesResult = new OperationResult();
+            if (!mc3Service.GetSpaces(designModelId, revisionNumber, out List<McSpace> mcSpaces, spacesResult))
             {
                 return "";
             }
 
-            List<MC3.MCConnector.ApiClient.Model.MEP.McServiceAhu> mcServiceAhuList = new List<MC3.MCConnector.ApiClient.Model.MEP.McServiceAhu>(mcServiceAhus);
+            List<McServiceAhu> mcServiceAhuList = new List<McServiceAhu>(mcServiceAhus);
             foreach (var ahu in mcServiceAhuList)
             {
                 // Kept if it is one of the ';'-separated ahuIds, as with floor ids.
@@ -345,25 +335,25 @@ namespace elveNia
                 }
             }
 
-            var jsonStr1 = JsonConvert.SerializeObject(mcSpaces, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-            File.WriteAllText(Path.Combine(saveFilePath, designModelId + "_spaces.json"), jsonStr1);
+            var spacesJson = JsonConvert.SerializeObject(mcSpaces, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
+            File.WriteAllText(Path.Combine(saveFilePath, designModelId + "_spaces.json"), spacesJson);
 
-            var result3 = new OperationResult();
-            if (!mc3Service.GetStoreysFromDesignModel(designModelId, out List<McBuildingStorey> mcBuildingStoreys, revisionNumber, result3))
+            var storeysResult = new OperationResult();
+            if (!mc3Service.GetStoreysFromDesignModel(designModelId, out List<McBuildingStorey> mcBuildingStoreys, revisionNumber, storeysResult))
             {
                 return "";
             }
 
-            var jsonStr2 = JsonConvert.SerializeObject(mcBuildingStoreys, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-            File.WriteAllText(Path.Combine(saveFilePath, designModelId + "_stories.json"), jsonStr2);
+            var storeysJson = JsonConvert.SerializeObject(mcBuildingStoreys, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
+            File.WriteAllText(Path.Combine(saveFilePath, designModelId + "_stories.json"), storeysJson);
 
             return "Ok";
         }
 
         private static bool addSavedTransaction(string designModelId, string transactionID)
         {
-            List<string> submitedSavedTransaction = new List<string> { designModelId, transactionID };
-            savedTransactions.Add(submitedSavedTransaction);
+            List<string> savedTransaction = new List<string> { designModelId, transactionID };
+            savedTransactions.Add(savedTransaction);
 
             return true;
         }
@@ -371,13 +361,13 @@ namespace elveNia
         /// <summary>
         /// Returns the first stored transaction id for the model, or "" when there is none.
         /// </summary>
-        private static string getSavedTransaction(string designModelId)  
+        private static string getSavedTransaction(string designModelId)
         {
-            foreach (var submitedSavedTransaction in savedTransactions)
+            foreach (var savedTransaction in savedTransactions)
             {
-                if (submitedSavedTransaction[0] == designModelId)
+                if (savedTransaction[0] == designModelId)
                 {
-                    return submitedSavedTransaction[1];
+                    return savedTransaction[1];
                 }
             }
 
@@ -390,11 +380,11 @@ namespace elveNia
         /// </summary>
         private static bool deleteSavedTransaction(string designModelId)
         {
-            foreach (var submitedSavedTransaction in new List<List<string>>(savedTransactions))
+            foreach (var savedTransaction in new List<List<string>>(savedTransactions))
             {
-                if (submitedSavedTransaction[0] == designModelId)
+                if (savedTransaction[0] == designModelId)
                 {
-                    savedTransactions.Remove(submitedSavedTransaction);
+                    savedTransactions.Remove(savedTransaction);
                 }
             }
 
@@ -413,12 +403,12 @@ namespace elveNia
         {
             var mc3Service = new MC3ApiService(ConfigManager.Instance.MC3ApiUrl, savedSession.GetAccessToken(), ProjectSourceId.REVIT);
 
-            var result1 = new OperationResult();
+            var result = new OperationResult();
             if (spaceDataType == 0)
             {
                 // A spaceDataType of 0 opens a new transaction for this design model and stores
                 // its id in place of any id stored earlier for the model.
-                trID = mc3Service.StartTransaction(designModelId, revisionDescription, false, string.Empty, result1);
+                trID = mc3Service.StartTransaction(designModelId, revisionDescription, false, string.Empty, result);
                 deleteSavedTransaction(designModelId);
                 addSavedTransaction(designModelId, trID);
             }
@@ -433,7 +423,7 @@ namespace elveNia
 
             // The returned status is not checked; a transaction that has already closed on the
             // server is only detected when UpdateEntities fails.
-            mc3Service.GetTransactionStatus(designModelId, trID, out var transactionStatus, result1);
+            mc3Service.GetTransactionStatus(designModelId, trID, out var transactionStatus, result);
 
             McPropertySet mcESBO_HR = null;
             // The heating result set is sent only if at least one of its values is at least 1e-8.
@@ -627,9 +617,9 @@ namespace elveNia
 
             // On a failed update the transaction is ended and forgotten, so the next space in the
             // batch finds no id and returns "" until a new type 0 call.
-            if (!mc3Service.UpdateEntities(designModelId, trID, updateData, out var updatedTransactionItems, result1))
+            if (!mc3Service.UpdateEntities(designModelId, trID, updateData, out var updatedTransactionItems, result))
             {
-                mc3Service.EndTransaction(designModelId, trID, result1);
+                mc3Service.EndTransaction(designModelId, trID, result);
                 deleteSavedTransaction(designModelId);
 
                 return "";
@@ -639,7 +629,7 @@ namespace elveNia
             // is never retried with this id.
             if (spaceDataType == 2 || onlyOneSpace == 1)
             {
-                if (!mc3Service.EndTransaction(designModelId, trID, result1))
+                if (!mc3Service.EndTransaction(designModelId, trID, result))
                 {
                     deleteSavedTransaction(designModelId);
                     return "";
@@ -653,9 +643,9 @@ namespace elveNia
         /// <summary>
         /// Builds the OAuth client with the scopes the connector requests at login.
         /// </summary>
-        private static MC3.MCConnector.Common.Authentication.ConnectorAuthClient GetAuthClient()
+        private static ConnectorAuthClient GetAuthClient()
         {
-            return new MC3.MCConnector.Common.Authentication.ConnectorAuthClient(
+            return new ConnectorAuthClient(
                 "YOUR_CLIENT_ID",
                 new[] { "openid", "profile", "email", "magicad.projectonline", "magicad.mc3.revitconnector" });
         }

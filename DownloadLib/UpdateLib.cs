@@ -19,12 +19,12 @@ namespace DownloadLib
     public class HttpLib
     {
         // Communication debug file
-        private string httpcalldebug = "idahttpcalldebug.txt";
+        private const string httpcalldebug = "idahttpcalldebug.txt";
 
         public static string HttpDoCall(string request, int callType, string postData)
         {
             using TextWriterTraceListener debugFile = new TextWriterTraceListener(
-                System.IO.Path.GetTempPath() + "idahttpcalldebug.txt", "Debug");
+                System.IO.Path.GetTempPath() + httpcalldebug, "Debug");
             string jsonObject = "";
 
             try
@@ -51,19 +51,19 @@ namespace DownloadLib
         {
             using (var client = new HttpClient())
             {
-                HttpResponseMessage response2 = await HttpCall(client, request, callType, postData, debugFile);
+                HttpResponseMessage response = await HttpCall(client, request, callType, postData, debugFile);
 
                 string res;
-                var responseString = await response2.Content.ReadAsStringAsync();
+                var responseString = await response.Content.ReadAsStringAsync();
 
-                if (response2.StatusCode == HttpStatusCode.OK)
+                if (response.StatusCode == HttpStatusCode.OK)
                 {
-                    res = "{\"httpCode\": " + ((int)response2.StatusCode).ToString() +
+                    res = "{\"httpCode\": " + ((int)response.StatusCode).ToString() +
                         ", \"message\":" + JsonConvert.ToString(responseString) + "}";
                 }
                 else
                 {
-                    res = "{\"httpCode\": " + ((int)response2.StatusCode).ToString() + "}";
+                    res = "{\"httpCode\": " + ((int)response.StatusCode).ToString() + "}";
                 }
                 return res;
             }
@@ -107,15 +107,15 @@ namespace DownloadLib
             {
                 try
                 {
-                    LCAParams1 s = JsonConvert.DeserializeObject<LCAParams1>(postData);
+                    LCAParams lcaParams = JsonConvert.DeserializeObject<LCAParams>(postData);
 
-                    multipartFormDataContent.Add(new StringContent(s.fileToken), "fileToken");
-                    FileStream impFile = File.OpenRead(s.importFile);
-                    multipartFormDataContent.Add(new StreamContent(impFile), "importFile", Path.GetFileName(s.importFile));
-                    multipartFormDataContent.Add(new StringContent(s.securityToken), "securityToken");
-                    multipartFormDataContent.Add(new StringContent(s.importMapperId), "importMapperId");
-                    multipartFormDataContent.Add(new StringContent(s.applicationId), "applicationId");
-                    multipartFormDataContent.Add(new StringContent(s.originatingSystem), "originatingSystem");
+                    multipartFormDataContent.Add(new StringContent(lcaParams.fileToken), "fileToken");
+                    FileStream impFile = File.OpenRead(lcaParams.importFile);
+                    multipartFormDataContent.Add(new StreamContent(impFile), "importFile", Path.GetFileName(lcaParams.importFile));
+                    multipartFormDataContent.Add(new StringContent(lcaParams.securityToken), "securityToken");
+                    multipartFormDataContent.Add(new StringContent(lcaParams.importMapperId), "importMapperId");
+                    multipartFormDataContent.Add(new StringContent(lcaParams.applicationId), "applicationId");
+                    multipartFormDataContent.Add(new StringContent(lcaParams.originatingSystem), "originatingSystem");
                 }
                 catch (Exception e)
                 {
@@ -128,12 +128,10 @@ namespace DownloadLib
             }
 
             httpRequestMessage.Headers.Accept.Clear();
-            HttpResponseMessage httpResponseMessage = await client.SendAsync(httpRequestMessage);
-            var s2 = await httpResponseMessage.Content.ReadAsStringAsync();
-            return httpResponseMessage;
+            return await client.SendAsync(httpRequestMessage);
         }
 
-        private class LCAParams1
+        private class LCAParams
         {
             public string fileToken;
             public string securityToken;
@@ -149,7 +147,7 @@ namespace DownloadLib
         private const string debugFilePath = "idadownloaddebug.txt";
 
         /// <summary>
-        /// Using the WebClient to throw a WebrExcetion on connections older that TIMEOUT
+        /// Using the WebClient to throw a WebException on connections older than the timeout
         /// </summary>
         public class WebClientWithTimeout : WebClient
         {
@@ -319,10 +317,10 @@ namespace DownloadLib
         public static int IDADownloadDatabase(string args)
         {
             int ret = 0;
-            Inargs s = JsonConvert.DeserializeObject<Inargs>(args);
+            Inargs inargs = JsonConvert.DeserializeObject<Inargs>(args);
             try
             {
-                ret = IDADownloadDatabaseAsync(s.urlnames, s.dbFolder, s.dataFileFolder).Result;
+                ret = IDADownloadDatabaseAsync(inargs.urlnames, inargs.dbFolder, inargs.dataFileFolder).Result;
 
             }
             catch (AggregateException ae)
@@ -338,10 +336,10 @@ namespace DownloadLib
         public static int IDADownloadFiles(string args, string sessionId)
         {
             int ret = 0;
-            FileInargs s = JsonConvert.DeserializeObject<FileInargs>(args);
+            FileInargs inargs = JsonConvert.DeserializeObject<FileInargs>(args);
             try
             {
-                ret = IDADownloadFilesAsync(s.urlnames, sessionId);
+                ret = IDADownloadFilesAsync(inargs.urlnames, sessionId);
             }
             catch (AggregateException ae)
             {
@@ -398,8 +396,8 @@ namespace DownloadLib
                     string dbSubFolder = dbFileFolder + "\\" + name + "\\";
                     string dataSubFolder = dataFileFolder + "\\" + name + "\\";
 
-                    List<string> exts = new List<string> { ".lsp" };
-                    List<string> exts2 = new List<string> { ".txt", ".cal" };
+                    List<string> lspExtensions = new List<string> { ".lsp" };
+                    List<string> dataExtensions = new List<string> { ".txt", ".cal" };
 
                     // Create a subfolder if there is none.
                     // Yes, ignore the returned folder since it could possibly exist.
@@ -435,10 +433,10 @@ namespace DownloadLib
                         var entries = Directory.EnumerateFiles(unzipSubFolder);
 
                         // Find .lsp, with the same name as the product
-                        var lspfiles = entries.Where(s => exts.Contains(Path.GetExtension(s)));
+                        var lspfiles = entries.Where(s => lspExtensions.Contains(Path.GetExtension(s)));
 
                         // Copy the data files we need.
-                        var datafiles = entries.Where(s => exts2.Contains(Path.GetExtension(s)));
+                        var datafiles = entries.Where(s => dataExtensions.Contains(Path.GetExtension(s)));
 
                         // Copy the .lsp file we need to the Productdatabase
                         // Product- and datafolders are regularly cleaned up when an update arrives
@@ -449,11 +447,11 @@ namespace DownloadLib
                             File.Delete(zipFile);
                             return (-2);
                         }
-                        var desclspfile = dbSubFolder + Path.GetFileName(lspfile);
+                        var destlspfile = dbSubFolder + Path.GetFileName(lspfile);
                         try
                         {
-                            File.Delete(desclspfile);
-                            File.Copy(lspfile, desclspfile);
+                            File.Delete(destlspfile);
+                            File.Copy(lspfile, destlspfile);
                             // Was not able to find a straight forward way to just delete folder contents
                             foreach (var f in Directory.EnumerateFiles(dataSubFolder))
                             {
@@ -466,8 +464,8 @@ namespace DownloadLib
                         }
                         foreach (var datafile in datafiles) 
                         {
-                            var descdatafile = dataSubFolder + Path.GetFileName(datafile);
-                            File.Copy(datafile, descdatafile);
+                            var destdatafile = dataSubFolder + Path.GetFileName(datafile);
+                            File.Copy(datafile, destdatafile);
                         }
 
                         // Clean up

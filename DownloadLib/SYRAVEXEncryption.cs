@@ -12,58 +12,51 @@ namespace DownloadLib
     {
         public static string SYRAVEXEncryptHandshakeString(string script)
         {
-            StringBuilder Sb = new StringBuilder();
-            string strSaltValue = script;
-            byte[] arrbytHashValue;
-            byte[] arrbytSaltValue = System.Text.Encoding.UTF8.GetBytes(strSaltValue);
+            StringBuilder sb = new StringBuilder();
+            byte[] hashValue;
+            byte[] scriptBytes = Encoding.UTF8.GetBytes(script);
 
             using (SHA256 sha256 = SHA256.Create())
             {
-                arrbytHashValue = sha256.ComputeHash(arrbytSaltValue);
+                hashValue = sha256.ComputeHash(scriptBytes);
 
-                foreach (byte b in arrbytHashValue)
+                foreach (byte b in hashValue)
                 {
-                    Sb.Append(b.ToString("x2"));
+                    sb.Append(b.ToString("x2"));
                 }
             }
-            return Sb.ToString();
+            return sb.ToString();
         }
 
         public static string SYRAVEXEncryptScript(string script, string token)
         {
             string encryptObject = "{\"script\":\"" + script + "\",\"token\":\"" + token + "\"}";
-            byte[] Data = System.Text.Encoding.UTF8.GetBytes(encryptObject);
+            byte[] data = Encoding.UTF8.GetBytes(encryptObject);
 
-            SHA512Managed HashTool = new SHA512Managed();
-            byte[] HashValue = HashTool.ComputeHash(Data);
-
-            byte[] encryptByte;
+            byte[] signature;
             using (var rsa = new RSACryptoServiceProvider())
             {
                 rsa.FromXmlString("<RSAKeyValue>RSA_PRIVATE_KEY_PLACEHOLDER</RSAKeyValue>");
                 
-                encryptByte = rsa.SignData(Data, CryptoConfig.MapNameToOID("SHA512"));
+                signature = rsa.SignData(data, CryptoConfig.MapNameToOID("SHA512"));
             }
 
-            return Convert.ToBase64String(encryptByte);
+            return Convert.ToBase64String(signature);
         }
         public static string SYRAVEXCheckScript(string script, string token, string signature)
         {
             string encryptObject = "{\"script\":\"" + script + "\",\"token\":\"" + token + "\"}";
 
-            SHA512Managed HashTool = new SHA512Managed();
-
-            byte[] Data = System.Text.Encoding.UTF8.GetBytes(encryptObject);
-            byte[] HashValue = HashTool.ComputeHash(Data);
+            byte[] data = Encoding.UTF8.GetBytes(encryptObject);
 
             bool result = false;
             try
             {
-                byte[] Signature = Convert.FromBase64String(signature);
+                byte[] signatureBytes = Convert.FromBase64String(signature);
                 using (var rsa = new RSACryptoServiceProvider())
                 {
                     rsa.FromXmlString("<RSAKeyValue><Modulus>2xLdYf4IBM8Ziz2XbrmvJvakqb9wIRyG+5iTGaPMruNeUZ35Gv9pAQgk4bWnY/MH6hsxK0BqvhiobJW5Dgc/CnAD21artsCYXj660ASyP28oH91EcxGl4QRZ0RTcjjeKI8LxLewwxLzenoSlsXblpWWJE9zYRiUTDjE8o41ytIE=</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
-                    result = rsa.VerifyData(Data, CryptoConfig.MapNameToOID("SHA512"), Signature);
+                    result = rsa.VerifyData(data, CryptoConfig.MapNameToOID("SHA512"), signatureBytes);
                 }
             }
             catch

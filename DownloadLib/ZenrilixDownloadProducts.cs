@@ -96,14 +96,14 @@ namespace DownloadLib {
 
             HttpResponseMessage ret = await client.SendAsync(theRequest);
 
-	        string bajs = await ret.Content.ReadAsStringAsync();
+	        string reply = await ret.Content.ReadAsStringAsync();
 
 			try {
 				// save reply ?
 				string filename = folder + "resu.txt";
 				File.Delete(filename);
 				StreamWriter sw = new StreamWriter(filename);
-				sw.WriteLine(bajs);
+				sw.WriteLine(reply);
 				sw.Close();
 			} catch (Exception) {
 				// Don't care, just trying to be nice

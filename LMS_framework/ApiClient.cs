@@ -88,9 +88,9 @@ namespace LMS_framework
             public override string ToString()
             {
                 if (Data == null || Data.Count == 0) return string.Empty;
-                var sb = new System.Text.StringBuilder();
+                var sb = new StringBuilder();
                 foreach (var kv in Data)
-                    sb.Append(kv.Key).Append(':').Append(kv.Value?.ToString(Newtonsoft.Json.Formatting.None) ?? "null").AppendLine();
+                    sb.Append(kv.Key).Append(':').Append(kv.Value?.ToString(Formatting.None) ?? "null").AppendLine();
                 return sb.ToString();
             }
         }

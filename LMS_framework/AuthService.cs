@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Identity.Client;
 using Microsoft.Identity.Client.Desktop;
 using Microsoft.Identity.Client.Extensions.Msal;
@@ -51,7 +52,7 @@ namespace LMS_framework
         /// <summary>
         /// Returns true if client was created successfully, false if an error occurred.
         /// </summary>
-        public async System.Threading.Tasks.Task<bool> CreatePublicClientApplicationAsync()
+        public async Task<bool> CreatePublicClientApplicationAsync()
         {
             var cacheDir = HttpCacheHelper.CacheDirectory;
             var cacheFilePath = Path.Combine(cacheDir, "msal_cache.dat");
@@ -124,7 +125,7 @@ namespace LMS_framework
             }
         }
 
-        public async System.Threading.Tasks.Task<AuthenticationResult> AcquireTokenAsync(bool forceRefresh)
+        public async Task<AuthenticationResult> AcquireTokenAsync(bool forceRefresh)
         {
             await _tokenSemaphore.WaitAsync().ConfigureAwait(false);
             try
@@ -191,7 +192,7 @@ namespace LMS_framework
             }
         }
 
-        public async System.Threading.Tasks.Task<AuthenticationResult> AcquireTokenByUsernamePasswordAsync(
+        public async Task<AuthenticationResult> AcquireTokenByUsernamePasswordAsync(
             string username, string password)
         {
             await _tokenSemaphore.WaitAsync().ConfigureAwait(false);
@@ -234,7 +235,7 @@ namespace LMS_framework
             _forceNextLoginPrompt = true;
         }
 
-        public async System.Threading.Tasks.Task ClearTokenAsync()
+        public async Task ClearTokenAsync()
         {
             await _tokenSemaphore.WaitAsync().ConfigureAwait(false);
             try

@@ -49,14 +49,14 @@ namespace azurerestlib
 		private const string inputSAStoken = ""; 
 
 		//Just used here for in-server debugging
-		private static ConnectionFactory cf = new ConnectionFactory();
-		private static IConnection c = null;
+		private static ConnectionFactory connectionFactory = new ConnectionFactory();
+		private static IConnection connection = null;
 
-		//Messages recevied from NATS server
+		//Messages received from NATS server
 		private static Dictionary<string, Queue<Msg>> messages = new Dictionary<string, Queue<Msg>>();
 		
 		//Message handling for different types of messages
-		private static EventHandler<MsgHandlerEventArgs> h = (sender, args) =>
+		private static EventHandler<MsgHandlerEventArgs> messageHandler = (sender, args) =>
 		{
 			try
 			{
@@ -69,7 +69,7 @@ namespace azurerestlib
 						q.Enqueue(args.Message);
 					else
 					{
-						using var mylog = new TextWriterTraceListener(System.IO.Path.GetTempPath() + "idaazuredebug.txt", "Debug");
+						using var mylog = new TextWriterTraceListener(System.IO.Path.GetTempPath() + debugFilePath, "Debug");
 						mylog.WriteLine("Lost Messages:");
 						mylog.WriteLine(args.Message.ToString());
 						mylog.Flush();
@@ -89,7 +89,7 @@ namespace azurerestlib
 
 		//Version of the Hagel-server that should be used 
 		private const string hagelAPIVersion = "1";
-		//Subroutine for origianl submission
+		//Subroutine for original submission
 		public static string SubmitAzureBatch(string sessionId, string input, string poolID,
 			string jobStruct, int taskPosStart, int runType, string runString, int saveLevel, int packOnce, int firstSubm, string savInpCas)
 		{
@@ -108,7 +108,6 @@ namespace azurerestlib
 			{
 				returnValue = "{exception: " + aggEx.ToString() + "}";
 			}
-			var debugFiler = new FileInfo(System.IO.Path.GetTempPath() + debugFilePath); 
             
 			return returnValue; 
 			
@@ -286,9 +285,9 @@ namespace azurerestlib
 			{
 				Task<string> task = InitiateSimulation(sessionID, infoJSon);
 				task.Wait();
-				Task<string> task2 = CreateAzureJobAsync(sessionID, task.Result, poolID, debugFile); 
-				task2.Wait();
-				returnValue = task2.Result;
+				Task<string> jobTask = CreateAzureJobAsync(sessionID, task.Result, poolID, debugFile); 
+				jobTask.Wait();
+				returnValue = jobTask.Result;
 
 			}
 			catch (AggregateException aggEx)
@@ -317,17 +316,14 @@ namespace azurerestlib
 
 
 			List<HagelInputFilesV1> caseFiles = JsonConvert.DeserializeObject<List<HagelInputFilesV1>>(cases);
-			var system = JsonConvert.DeserializeObject<HagelJobCreateResponseV1>(jobStruct);
+			var job = JsonConvert.DeserializeObject<HagelJobCreateResponseV1>(jobStruct);
 
 			// A job structure with an empty or null id, for example after a failed create, stops
 			// the upload.
-			if (string.IsNullOrEmpty(system.id))
+			if (string.IsNullOrEmpty(job.id))
 				return "{\"error\": \"Could not upload files.\"}";
             
-			string msg = await HagelCreateTasks(caseFiles, poolID, system, taskPosStart, type, runString, saveLevel, packOnce, firstSubm, savInpCas, sessionId);
-
-			string answer = msg; 
-			return answer;
+			return await HagelCreateTasks(caseFiles, poolID, job, taskPosStart, type, runString, saveLevel, packOnce, firstSubm, savInpCas, sessionId);
 		}
         
         
@@ -342,15 +338,15 @@ namespace azurerestlib
 			List<InputFilePathsTasks> caseData = new List<InputFilePathsTasks>();
 			foreach (var c in cases)
 			{
-				InputFilePathsTasks iData = new InputFilePathsTasks();
+				InputFilePathsTasks caseEntry = new InputFilePathsTasks();
 
-				iData.filePath = c.case_path;
-				iData.caseName = c.case_name;
+				caseEntry.filePath = c.case_path;
+				caseEntry.caseName = c.case_name;
 				// IndexOf returns the first match, so with duplicate case objects both get the
 				// same task id. Ids start at taskPosStart, so further submissions can continue
 				// numbering, for example 3 cases from 10 give ids 10, 11 and 12.
-				iData.taskId = (cases.IndexOf(c) + taskPosStart).ToString();
-				caseData.Add(iData);
+				caseEntry.taskId = (cases.IndexOf(c) + taskPosStart).ToString();
+				caseData.Add(caseEntry);
 			}
 			// inputFiles is positional and matches cases: an entry with no file or no case name is
 			// an empty list, and that task is then created without resource files.
@@ -378,16 +374,16 @@ namespace azurerestlib
 					// entries: the case file and the script.
 					if (inputFiles.Count > case_nr && inputFiles[case_nr].Count == 2)
 					{
-						var dd = inputFiles[case_nr];
+						var uploadedFiles = inputFiles[case_nr];
 
-						ResourceFileMine2020 tmp0 = new ResourceFileMine2020();
-						ResourceFileMine2020 tmp1 = new ResourceFileMine2020();
-						tmp0.storageContainerUrl = dd[0].BlobSource;
-						tmp0.filePath = Path.GetFileName(dd[0].FilePath);
-						tmp1.storageContainerUrl = dd[1].BlobSource;
-						tmp1.filePath = Path.GetFileName(dd[1].FilePath);
+						ResourceFileMine2020 caseResource = new ResourceFileMine2020();
+						ResourceFileMine2020 scriptResource = new ResourceFileMine2020();
+						caseResource.storageContainerUrl = uploadedFiles[0].BlobSource;
+						caseResource.filePath = Path.GetFileName(uploadedFiles[0].FilePath);
+						scriptResource.storageContainerUrl = uploadedFiles[1].BlobSource;
+						scriptResource.filePath = Path.GetFileName(uploadedFiles[1].FilePath);
 
-                        input.resourceFiles = new List<ResourceFileMine2020>() { tmp0, tmp1 };
+                        input.resourceFiles = new List<ResourceFileMine2020>() { caseResource, scriptResource };
 
 					}
 					else {
@@ -576,7 +572,7 @@ namespace azurerestlib
 			try
 			{
 
-				Task < string > task = SaveAzureBatchAsync(input, runType);
+				Task<string> task = SaveAzureBatchAsync(input, runType);
 				task.Wait();
 				returnValue = task.Result;
 
@@ -606,9 +602,9 @@ namespace azurerestlib
 			{
 				if (filePath.caseName.Length > 0 && filePath.filePath.Length > 0)
 				{
-					var tmp = UploadFileToContainerAsync(filePath, job, runType, runString, saveLevel, packOnce, firstSubm, savInpCas, sessionId);
-					tmp.Wait(); 
-					returnFiles.Add(tmp.Result);
+					var upload = UploadFileToContainerAsync(filePath, job, runType, runString, saveLevel, packOnce, firstSubm, savInpCas, sessionId);
+					upload.Wait(); 
+					returnFiles.Add(upload.Result);
 				}
 				else
 				{
@@ -642,11 +638,11 @@ namespace azurerestlib
 				blobName = filePath.taskId + "/input/" + Path.GetFileName(filePath.filePath);
 			}
 			// Every task always gets its own script blob, even when the case blob is shared.
-			string blobName2 = filePath.taskId + "/input/script.cms"; 
+			string scriptBlobName = filePath.taskId + "/input/script.cms"; 
 
 			// The script runs in this order: unpack the case, set the session, job and task ids,
 			// subscribe to the bus, open the document, run it, save it, push it to storage, and
-			// exit. stn2 and stnSaveCase must come after the run step.
+			// exit. stnSaveDoc and stnSaveCase must come after the run step.
 			string stnOut = "(:call cloud-unpack (:call get-env-value \"AZ_BATCH_TASK_WORKING_DIR\"))\n";
 
 
@@ -658,8 +654,8 @@ namespace azurerestlib
 			string stnNats = "(:call subscribe-nats (:call ida-ice-nats-api-topic))\n"; 
 
 
-			string stn1 = @"(:set doc_ (:call get-document (:call format nil ""~a\\~a"" (:call get-env-value ""AZ_BATCH_TASK_WORKING_DIR"")""" + filePath.caseName + @""") :batch t))" + "\n";
-			string stn2 = "(:call save-document doc_)\n";
+			string stnOpenDoc = @"(:set doc_ (:call get-document (:call format nil ""~a\\~a"" (:call get-env-value ""AZ_BATCH_TASK_WORKING_DIR"")""" + filePath.caseName + @""") :batch t))" + "\n";
+			string stnSaveDoc = "(:call save-document doc_)\n";
 			// The container URL and the SAS token are written into the script, so the simulator
 			// can upload results itself.
 			string stnSaveCase = "(:call save-azure-batch doc_ \"\" \"" + filePath.taskId + "\" \"" + job.storageLocation + "\" \"" + job.sasToken + "\" " + runType.ToString( ) + " " + saveLevel.ToString( ) + ")\n";
@@ -714,13 +710,13 @@ namespace azurerestlib
 				stnRunOpt = runInputString + "\n"; 
 			}
 			
-			string scriptFile = stnOut + stnSessionInfo + stnJobId + stnTaskId + stnNats + stn1 + stnRunOpt + stn2 + stnSaveCase + stnEnd;
+			string scriptFile = stnOut + stnSessionInfo + stnJobId + stnTaskId + stnNats + stnOpenDoc + stnRunOpt + stnSaveDoc + stnSaveCase + stnEnd;
 			// runType 100 replaces the whole generated script with scriptContents and renames the
 			// script blob to scriptName.
 			if (runType == 100) { 
 				indata = JObject.Parse(runInputString); 
 			    scriptFile = (string)indata["scriptContents"]; 
-			    blobName2 = filePath.taskId + "/input/" + (string)indata["scriptName"]; 
+			    scriptBlobName = filePath.taskId + "/input/" + (string)indata["scriptName"]; 
 			}
 		    
 			// Every storage call in this class sets TLS 1.2 first, and the setting is
@@ -729,9 +725,9 @@ namespace azurerestlib
 			var containerBlob = new CloudBlobContainer(new Uri(job.storageLocation + job.sasToken));
 
 			var blobData = containerBlob.GetBlockBlobReference(blobName);
-			var blobData2 = containerBlob.GetBlockBlobReference(blobName2);
+			var scriptBlobData = containerBlob.GetBlockBlobReference(scriptBlobName);
 			string blobSasUri = string.Format("{0}{1}", blobData.Uri, job.sasToken);
-			string blobSasUri2 = string.Format("{0}{1}", blobData2.Uri, job.sasToken); 
+			string scriptBlobSasUri = string.Format("{0}{1}", scriptBlobData.Uri, job.sasToken); 
 			// An upload failure is thrown on, so no task is created pointing at a missing blob.
 			if (packOnce == 1) {
 				if (firstSubm == 1) {
@@ -750,14 +746,14 @@ namespace azurerestlib
 				}
 			}
 			try {
-				await blobData2.UploadTextAsync(scriptFile); 
+				await scriptBlobData.UploadTextAsync(scriptFile); 
 			}
 			catch (StorageException e) { 
 				throw;
 			}
 
 			returnFiles.Add(new ResourceFile(blobSasUri, blobName));
-			returnFiles.Add(new ResourceFile(blobSasUri2, blobName2));
+			returnFiles.Add(new ResourceFile(scriptBlobSasUri, scriptBlobName));
             
 			return returnFiles;
 		}
@@ -936,17 +932,17 @@ namespace azurerestlib
 			TextWriterTraceListener debugFile = null; 
 			string returnValue = "";
 			JObject indata = JObject.Parse(input);
-			string saSToken = (string)indata["sasToken"];
+			string sasToken = (string)indata["sasToken"];
 			string taskId = (string)indata["taskId"];
 			int runType = (int)indata["runType"];
 			string storageLocation = (string)indata["storageLocation"];
-			string _dir = (string)indata["directory"];
-			string _fileName = (string)indata["fileName"];
+			string directory = (string)indata["directory"];
+			string fileName = (string)indata["fileName"];
 			try
 			{
 
 
-				Task<string> task = DownloadAzureBlobsAsync(_fileName, storageLocation, saSToken, taskId, _dir, runType);
+				Task<string> task = DownloadAzureBlobsAsync(fileName, storageLocation, sasToken, taskId, directory, runType);
 
 
 				task.Wait();
@@ -1223,21 +1219,15 @@ namespace azurerestlib
 			}
 		}
 
-		//Obsoless stuff
-
-
-		//Tjat is for debugging the php connection
+		//That is for debugging the php connection
 		private static IConnection getConnection()
 		{
 			// Opens the connection lazily on natsUrl when connectNATS has not been called first.
-			if (c == null)
-				c = cf.CreateConnection(natsUrl);
-			return c;
+			if (connection == null)
+				connection = connectionFactory.CreateConnection(natsUrl);
+			return connection;
 		}
 
-
-
-		//OBsolesse
 
 
 		//A rewriter of headers as Json
@@ -1292,13 +1282,13 @@ namespace azurerestlib
 
 				// Only one connection is kept. Passing a different URL drains and replaces it, and
 				// all queued messages and subscriptions are dropped, so topics are subscribed anew.
-				if (c == null)
-					c = cf.CreateConnection(_natsUrl);
-				else if (c.ConnectedUrl != _natsUrl)
+				if (connection == null)
+					connection = connectionFactory.CreateConnection(_natsUrl);
+				else if (connection.ConnectedUrl != _natsUrl)
 				{
-					c.Drain();
-					c.Dispose();
-					c = cf.CreateConnection(_natsUrl);
+					connection.Drain();
+					connection.Dispose();
+					connection = connectionFactory.CreateConnection(_natsUrl);
 					if (messages != null)
 						lock (messages)
 						{
@@ -1321,8 +1311,8 @@ namespace azurerestlib
 				// Each UTF-8 byte of the topic becomes one char, so the subject the NATS client
 				// sends carries the UTF-8 bytes unchanged. MessageToByteArray reverses this for
 				// incoming subjects.
-				var t = new string(Encoding.UTF8.GetBytes(topic).Select(b => (char)b).ToArray());
-				getConnection().Publish(t, Encoding.UTF8.GetBytes(payload));
+				var subject = new string(Encoding.UTF8.GetBytes(topic).Select(b => (char)b).ToArray());
+				getConnection().Publish(subject, Encoding.UTF8.GetBytes(payload));
 				
 			}
 			catch (Exception ex)
@@ -1341,7 +1331,7 @@ namespace azurerestlib
 			// "topic.var". The false branch would send all changed values as a single SenML
 			// message on the topic itself.
 			bool oneRecordPerMessage = true;
-			List<SENMLRecord> lr = new List<SENMLRecord>(vars.Length);
+			List<SENMLRecord> records = new List<SENMLRecord>(vars.Length);
 			for (int i = 0; i < vars.Length; i++)
 			{
 				// Only values that differ from oldDataV are published. The arrays must be at least
@@ -1358,14 +1348,14 @@ namespace azurerestlib
 						rec.u = units[i];
 					rec.v = dataV[i];
 
-					lr.Add(rec);
+					records.Add(rec);
 
 					if (oneRecordPerMessage)
 					{
-						var jsonString = JsonConvert.SerializeObject(lr, Formatting.None, new SENMLRecordListConverter());
+						var jsonString = JsonConvert.SerializeObject(records, Formatting.None, new SENMLRecordListConverter());
 
 						getConnection().Publish((topic + "." + vars[i]).Trim(), Encoding.UTF8.GetBytes(jsonString));
-						lr.Clear();
+						records.Clear();
 
 					}
                     
@@ -1373,7 +1363,7 @@ namespace azurerestlib
 			}
 			if (!oneRecordPerMessage)
 			{
-				SENMLMessage message = new SENMLMessage() { e = lr };
+				SENMLMessage message = new SENMLMessage() { e = records };
 				var jsonAllString = JsonConvert.SerializeObject(message, Formatting.None, new SENMLMessageConverter());
 
 
@@ -1386,7 +1376,7 @@ namespace azurerestlib
 		}
 
 
-		//Save local files fro blobs
+		//Save local files from blobs
 		public static int receiveFile(string localOutputFile, string savePath, string storageLocation)
 		{
 			int result = 0;
@@ -1541,7 +1531,7 @@ namespace azurerestlib
 
 						// The read count goes into chunkIndex, so a short read from Read still
 						// moves the stop condition forward by what was really read.
-						chunkIndex += (long)downloadFileStream.Read(buffer, 0,
+						chunkIndex += downloadFileStream.Read(buffer, 0,
 							(int)Math.Min(chunkLength, fileBytesLength - chunkLength * i));
 
 						// The same header object is reused for every chunk; only "chunk" is
@@ -1587,8 +1577,8 @@ namespace azurerestlib
 		{
 			try
 			{
-				var t = new string(Encoding.UTF8.GetBytes(topic).Select(b => (char)b).ToArray());
-				Msg msg = getConnection().Request(t, Encoding.UTF8.GetBytes(payload), timeout);
+				var subject = new string(Encoding.UTF8.GetBytes(topic).Select(b => (char)b).ToArray());
+				Msg msg = getConnection().Request(subject, Encoding.UTF8.GetBytes(payload), timeout);
 				return MessageToByteArray(msg);
 			}
 			catch (NATS.Client.NATSTimeoutException ex)
@@ -1610,15 +1600,15 @@ namespace azurerestlib
 				// nothing more.
 				lock (subscriptions)
 				{
-					IAsyncSubscription s;
-					if (!subscriptions.TryGetValue(topic, out s))
+					IAsyncSubscription subscription;
+					if (!subscriptions.TryGetValue(topic, out subscription))
 					{
 						lock (messages)
 						{ messages.Add(topic, new Queue<Msg>()); }
-						s = getConnection().SubscribeAsync(topic);
-						subscriptions.Add(topic, s);
-						s.MessageHandler += h;
-						s.Start();
+						subscription = getConnection().SubscribeAsync(topic);
+						subscriptions.Add(topic, subscription);
+						subscription.MessageHandler += messageHandler;
+						subscription.Start();
 					}
 				}
 			}
@@ -1633,11 +1623,11 @@ namespace azurerestlib
 		{
 			try
 			{
-				IAsyncSubscription s;
+				IAsyncSubscription subscription;
 				// The lookup is done outside the lock; only the removals are locked.
-				if (subscriptions.TryGetValue(topic, out s))
+				if (subscriptions.TryGetValue(topic, out subscription))
 				{
-					s.Unsubscribe();
+					subscription.Unsubscribe();
 					lock (subscriptions) { subscriptions.Remove(topic); }
 					lock (messages) { messages.Remove(topic); }
 
@@ -1649,7 +1639,6 @@ namespace azurerestlib
 			}
 			return 0;
 		}
-		//Move obsolete
 		public static double[] getNewSolverMessagesNATS(string topicString, string[] vars, double[] dta)
 		{
 			// Starts from the values passed in, so variables with no new message keep their old
@@ -1668,18 +1657,18 @@ namespace azurerestlib
 						q.Clear();
 						foreach (var msg in all_messages)
 						{
-							var lr = JsonConvert.DeserializeObject<List<SENMLRecord>>(Encoding.UTF8.GetString(msg.Data));
+							var records = JsonConvert.DeserializeObject<List<SENMLRecord>>(Encoding.UTF8.GetString(msg.Data));
 							bool gotOne = false;
 							for (int i = 0; i < vars.Length; i++)
 							{
 								// Only the first record of each message is read. Messages are
 								// applied in arrival order, so the latest value for a variable
 								// wins. A boolean becomes 1.0 or 0.0.
-								if (lr[0].n == vars[i])
+								if (records[0].n == vars[i])
 								{
-									if (lr[0].v != null || lr[0].vb != null)
+									if (records[0].v != null || records[0].vb != null)
 									{
-										data[i] = lr[0].v != null ? lr[0].v.Value : ((bool)lr[0].vb == true ? 1.0 : 0.0);
+										data[i] = records[0].v != null ? records[0].v.Value : ((bool)records[0].vb == true ? 1.0 : 0.0);
 										gotOne = true;
 										break;
 									}
@@ -1901,9 +1890,9 @@ namespace azurerestlib
 		static readonly string FeatureUri = "https://login.vendor.example/realms/VENDOR/api-provider/featureList";
 		static readonly string RedirectUri = "https://127.0.0.1";
 		static readonly string[] Scopes = { "openid", "checked_out", "profile", "offline_access" };
-		//A call to get an aoth2 token
+		//A call to get an oauth2 token
 		
-		private static IPublicClientApplication CreatePublicClientApplicationAsync() {
+		private static IPublicClientApplication CreatePublicClientApplication() {
 			
 			// One public client application is kept for the process, so the token cache and
 			// signed-in accounts are shared by all licence calls.
@@ -1931,7 +1920,7 @@ namespace azurerestlib
 		public static async Task<int> AuthenticateAsync()
 		{
 			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-			var app = CreatePublicClientApplicationAsync();
+			var app = CreatePublicClientApplication();
 			var accounts = await app.GetAccountsAsync();
 
 
@@ -1992,7 +1981,7 @@ namespace azurerestlib
 		public static async Task<int> ClearTokenAsync()
 		{
 			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-			var app = CreatePublicClientApplicationAsync();
+			var app = CreatePublicClientApplication();
 			var accounts = await app.GetAccountsAsync();
 
 			foreach (var acc in accounts) { 
@@ -2005,7 +1994,7 @@ namespace azurerestlib
 
 		private static async Task<int> CheckoutAsync(int feature, int licenceType) {
 			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            var app = CreatePublicClientApplicationAsync();
+            var app = CreatePublicClientApplication();
             var accounts = await app.GetAccountsAsync();
 			
             AuthenticationResult result;
@@ -2060,7 +2049,7 @@ namespace azurerestlib
 
 		private static async Task<int> LmsGetAvailableLicensesAsync(List<int> licences, int listLength) {
 			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            var app = CreatePublicClientApplicationAsync();
+            var app = CreatePublicClientApplication();
             var accounts = await app.GetAccountsAsync();
 			
             AuthenticationResult result;
@@ -2169,7 +2158,7 @@ namespace azurerestlib
 	
 		public static async Task<string> GetAccessTokenAsync() {
 			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;	
-			var app = CreatePublicClientApplicationAsync();
+			var app = CreatePublicClientApplication();
 			var accounts = await app.GetAccountsAsync();
 
 			AuthenticationResult result=null;
